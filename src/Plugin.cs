@@ -172,7 +172,7 @@ namespace LanleRel.TempestRite
 
         private void OnDestroy()
         {
-            _harmony.UnpatchSelf();
+            _harmony.UnpatchAll(_harmony.Id);
             configWatcher?.Dispose();
 
             // Shared state on the domains that are static and would otherwise outlive a

@@ -182,7 +182,7 @@ internal static class ActivePanel
 
         _close = PanelOverlay.CreateCloseButton(gui, _overlay, Close, Constants.Messages.CloseTooltip);
 
-        _content = UiParts.Child(_overlay, "Content");
+        _content = UiParts.Child(_overlay, "Content", 0f);
         _list = PanelOverlay.ScrollContent(gui, _content, sensitivity);
         var stack = _list.gameObject.AddComponent<VerticalLayoutGroup>();
         stack.spacing = RowGap;

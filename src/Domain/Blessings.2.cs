@@ -200,7 +200,7 @@ internal static class Blessings
                 RiteNews.Add(RiteNews.Told(kind, byLocalPlayer, calledBy, WeatherKinds.Performed(kind)));
             }
             else if (byLocalPlayer)
-                RiteNews.Add(RiteNews.Told(kind, caller: true, calledBy, Messages.BlessingMissed));
+                RiteNews.Add(RiteNews.Told(kind, byLocalPlayer: true, calledBy, Messages.BlessingMissed));
         }
     }
 

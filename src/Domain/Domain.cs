@@ -68,7 +68,7 @@ namespace LanleRel.TempestRite.Domain
                     // Replays the piece's own placement effect as visible feedback of the repair.
                     if (placed != null) placed.m_placeEffect.Create(where, piece.transform.rotation);
                     if (Settings.PluginConfig.ShowDomainEffects.IsOn())
-                        DomainVisuals.Burst(WeatherKind.AmberMend, where + Vector3.up * 0.5f, DomainVisuals.RiteColor(WeatherKind.AmberMend), 1f, burst: false);
+                        DomainVisuals.Burst(WeatherKind.AmberMend, where + Vector3.up * 0.5f, DomainVisuals.RiteColor(WeatherKind.AmberMend), 1f, always: false);
                 }
             }
         }

@@ -2,6 +2,7 @@ using BepInEx.Configuration;
 using LanleRel.AbilityKit;
 using LanleRel.ChestKit.Common;
 using LanleRel.TempestRite.Common;
+using PatchGuard = LanleRel.TempestRite.Common.PatchGuard;
 using LanleRel.TempestRite.Settings;
 using System;
 using UnityEngine;
@@ -91,7 +92,7 @@ namespace LanleRel.TempestRite.Domain
                     : _inside ? (on ? Constants.Messages.AbilityOn : Constants.Messages.AbilityOff)
                     : AbilitySlot.TimeText(LingerLeft);
                 // Caution marks the slot when the border has been switched off.
-                Slot.Update(hud, active, WeatherIcons.Bounds(), Constants.Messages.DomainBorderName, hint, interactable: true, caution: active && !on);
+                Slot.Update(hud, active, WeatherIcons.Bounds(), Constants.Messages.DomainBorderName, hint, ready: true, crossed: active && !on);
             }
             catch (Exception ex)
             {

@@ -368,7 +368,7 @@ internal sealed class FloorDashes : MonoBehaviour
 
             // Existing per-renderer overrides are read in first and kept.
             part.GetPropertyBlock(_block);
-            foreach (string property in DomainVisuals.TintProperties)
+            foreach (string property in KinshipFx.TintProperties)
             {
                 if (material.HasProperty(property))
                 {

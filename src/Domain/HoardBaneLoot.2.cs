@@ -246,6 +246,14 @@ namespace LanleRel.TempestRite.Domain
 
         internal readonly struct Elite
         {
+            internal Elite(string prefab, int stars, string name, Guard[] guards,
+                Vector3 tint = default, Vector3? color = null, float size = DefaultSize, string holds = null)
+            {
+                Prefab = prefab; Stars = stars; Name = name; Guards = guards;
+                // No colour given keeps the creature's own colours.
+                Tint = tint; Color = color ?? Vector3.one; Size = size; Holds = holds;
+            }
+
             internal string Prefab { get; }
             internal int Stars { get; }
             /// <summary>

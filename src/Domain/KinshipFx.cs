@@ -1482,7 +1482,7 @@ namespace LanleRel.TempestRite.Domain
             _emberMissing = false;
         }
 
-        private static readonly string[] TintProperties = { "_TintColor", "_Color" };
+        internal static readonly string[] TintProperties = { "_TintColor", "_Color" };
 
         private sealed class Later
         {

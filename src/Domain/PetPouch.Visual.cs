@@ -11,7 +11,7 @@ internal static partial class PetPouch
 {
     private static void Puff(Vector3 at, bool send)
     {
-        DomainVisuals.Burst(WeatherKind.MorgenPouch, at, DomainVisuals.RiteColor(WeatherKind.MorgenPouch), 1.4f, bright: true);
+        DomainVisuals.Burst(WeatherKind.MorgenPouch, at, DomainVisuals.RiteColor(WeatherKind.MorgenPouch), 1.4f, always: true);
         if (send && ZRoutedRpc.instance != null)
         {
             // Target 0 sends to every peer. Receivers skip their own echo.

@@ -4,8 +4,9 @@ using System.Text;
 using LanleRel.AbilityKit;
 using LanleRel.ChestKit.Common;
 using LanleRel.TempestRite.Common;
+using PatchGuard = LanleRel.TempestRite.Common.PatchGuard;
 using LanleRel.TempestRite.Settings;
-using LanleRel.TempestRite.Settings.Constants;
+using static LanleRel.TempestRite.Settings.Constants;
 using UnityEngine;
 
 namespace LanleRel.TempestRite.Domain;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using BepInEx.Logging;
+using LanleRel.TempestRite.Common;
 using UnityEngine;
 using Object = UnityEngine.Object;
 

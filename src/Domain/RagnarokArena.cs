@@ -56,7 +56,7 @@ namespace LanleRel.TempestRite.Domain
             var player = Player.m_localPlayer;
             // A missing game, profile or stats yields null, so the check falls back to keys alone.
             var kills = Game.instance
-                ? Game.instance.GetPlayerProfile()?.m_playerStats[0]?.m_enemyStats[0]
+                ? Game.instance.GetPlayerProfile()?.m_playerStats?.m_enemyStats
                 : null;
             var faced = new List<string>();
             var count = asked.ReadInt();

@@ -4,6 +4,7 @@ using HarmonyLib;
 using LanleRel.AbilityKit;
 using LanleRel.ChestKit.Common;
 using LanleRel.TempestRite.Common;
+using PatchGuard = LanleRel.TempestRite.Common.PatchGuard;
 using LanleRel.TempestRite.Settings;
 using Splatform;
 using TMPro;

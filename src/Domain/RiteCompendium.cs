@@ -4,8 +4,6 @@ using System.Globalization;
 using System.Linq;
 using LanleRel.ChestKit.Common;
 using LanleRel.TempestRite.Common;
-using LanleRel.TempestRite.Ritual;
-using LanleRel.TempestRite.Sorcery;
 using LanleRel.TempestRite.Settings;
 using TMPro;
 using UnityEngine;
@@ -420,7 +418,7 @@ internal static class RiteCompendium
                                             Num(HaulEase.Bonus)),
     WeatherKind.AetherClear => AetherClear,
 
-    WeatherKind.ElderSprout => ElderSprout,
+    WeatherKind.ElderSprout => CompendiumTexts.ElderSprout,
 
     WeatherKind.SentrySight => string.Format(SentrySight,
                                              SentrySpareAnimals.IsOn()
@@ -457,7 +455,7 @@ internal static class RiteCompendium
     WeatherKind.CarapaceTemper => string.Format(CarapaceTemper, Percent(GearWear.Multiplier - 1f)),
 
     WeatherKind.GraveBind => GraveBind +
-                             (GraveBeacon.IsOn()   ? GraveBindBeam    : string.Empty) +
+                             (PluginConfig.GraveBeacon.IsOn() ? GraveBindBeam    : string.Empty) +
                              (GraveReequip.IsOn() ? GraveBindReequip : string.Empty),
 
     WeatherKind.FortunesBoon => string.Format(FortunesBoon, Num(LuckMultiplier.Value),
@@ -478,9 +476,9 @@ internal static class RiteCompendium
                                               Num(DraughtRecoveryMultiplier.Value),
                                               Num(DraughtBuffMultiplier.Value)),
 
-    WeatherKind.SoulTether => string.Format(SoulTether, Num(TetherLeaveWithin.Value)),
+    WeatherKind.SoulTether => string.Format(CompendiumTexts.SoulTether, Num(TetherLeaveWithin.Value)),
 
-    WeatherKind.TundraShroud => string.Format(TundraShroud, Num(ShroudDryingMultiplier.Value)),
+    WeatherKind.TundraShroud => string.Format(CompendiumTexts.TundraShroud, Num(ShroudDryingMultiplier.Value)),
 
     WeatherKind.ScaldDrift => string.Format(ScaldDrift,
                                             Num(ScaldDamageMultiplier.Value),
@@ -511,7 +509,7 @@ internal static class RiteCompendium
 
     WeatherKind.Eldhrimnir => string.Format(Eldhrimnir, Percent(EldhrimnirFreeUse.Value)),
 
-    WeatherKind.RallyHorn => string.Format(RallyHorn, Duration(RallyCallSeconds.Value),
+    WeatherKind.RallyHorn => string.Format(CompendiumTexts.RallyHorn, Duration(RallyCallSeconds.Value),
                                            RallyCallShortcut.Value.DisplayName(), RallyRefuseShortcut.Value.DisplayName()),
 
     WeatherKind.Crimson => string.Format(Crimson, Duration(CrimsonPause.Value), Num(Radius(kind)))

@@ -57,7 +57,7 @@ namespace LanleRel.TempestRite.Domain
 				drawn++;
 				// A creature counts as run here when its ZDO owner is this game's session ID.
 				if (creature.m_nview.GetZDO().GetOwner() == session) ownedHere++;
-				if (CreatureRites.ShownBy(creature) != WeatherKind.None) showing++;
+				if (CreatureRites.ShownBy(creature) != CreatureRites.Shown.None) showing++;
 			}
 
 			Vector3 point = WeatherState.Position(kind);

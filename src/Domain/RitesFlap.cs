@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using LanleRel.ChestKit.Ui;
-using LanleRel.ChestKit.Ui.UiParts;
+using static LanleRel.ChestKit.Ui.UiParts;
 using LanleRel.TempestRite.Settings;
 using UnityEngine;
 using UnityEngine.Events;

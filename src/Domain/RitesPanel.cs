@@ -4,7 +4,7 @@ using LanleRel.ChestKit.Ui;
 using static LanleRel.ChestKit.Ui.UiParts;
 using LanleRel.TempestRite.Common;
 using LanleRel.TempestRite.Domain.Networking;
-using LanleRel.TempestRite.Settings.Constants;
+using static LanleRel.TempestRite.Settings.Constants;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;

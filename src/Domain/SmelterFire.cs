@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using LanleRel.TempestRite.Common;
-using LanleRel.TempestRite.Settings.Constants;
+using static LanleRel.TempestRite.Settings.Constants;
 using UnityEngine;
 
 namespace LanleRel.TempestRite.Domain;

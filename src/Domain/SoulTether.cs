@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using LanleRel.TempestRite.Common;
 using LanleRel.TempestRite.Common.Networking;
 using LanleRel.TempestRite.Settings;
-using LanleRel.TempestRite.Settings.Constants;
+using static LanleRel.TempestRite.Settings.Constants;
 using UnityEngine;
 
 namespace LanleRel.TempestRite.Domain;

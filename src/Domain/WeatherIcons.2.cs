@@ -269,7 +269,7 @@ namespace LanleRel.TempestRite.Domain
             Sea(canvas);
             // The edges are faded after the sea is drawn so the fade also softens the water and
             // foam.
-            canvas.FadeEdges(4f, rising: false, BoundsRy);
+            canvas.FadeEdges(4f, top: false, BoundsRy);
         }
 
         /// <summary>

@@ -359,7 +359,7 @@ internal static partial class WeatherIcons
             var roller = Mathf.Abs(Mathf.Repeat(y, 6f) - 3f) < 0.45f ? 0.75f : 1f;
             // Within 8 units of the spout the bronze is blended up to 65% toward fire orange.
             // Inside the spout the blend stays at the full 65%.
-            var leak = Mathf.Clamp01(1f - Mathf.Max(0f, FireSpout(x, y)) / 8f) * 0.65f;
+            var leak = Mathf.Clamp01(1f - Mathf.Max(0f, vb(x, y)) / 8f) * 0.65f;
             return Color.Lerp(new Color(t * 0.95f * roller, t * 0.92f * roller, t * 0.88f * roller, 1f),
                 new Color(1f, 0.5f, 0.18f, 1f), leak);
         }, 0.6f);
@@ -369,7 +369,7 @@ internal static partial class WeatherIcons
         {
             // Adding 1.2 shrinks the cavity 1.2 units inside the spout outline, leaving a bronze
             // lip.
-            var d = FireSpout(x, y) + 1.2f;
+            var d = vb(x, y) + 1.2f;
             if (d > 1f) return Color.clear;
             var c = Color.Lerp(new Color(1f, 0.4f, 0.08f), new Color(1f, 0.95f, 0.7f),
                 Mathf.Clamp01(1f - Circle(x, y, 45f, 56f, 0f) / 9f));

@@ -17,7 +17,7 @@ namespace LanleRel.TempestRite.Domain
             if (costume != null) canvas.Draw(costume, 4f, 12f, 44f, 48f);
             else Shape(canvas, (x, y) => Box(x, y, 7f, 14f, 46f, 58f, 2f), (x, y, depth) => new Color(0.5f, 0.33f, 0.18f));
             GlowLine(canvas, (x, y) => Mathf.Min(Polyline(x, y, AmberCrack, 1.1f), Polyline(x, y, AmberBranch, 0.8f)),
-                     new Color(1f, 0.55f, 0.08f), new Color(1f, 0.85f, 0.35f), 4.5f);
+                     new Color(1f, 0.55f, 0.08f), new Color(1f, 0.85f, 0.35f), 4.5f, 0.8f);
             // the hammer in the upper corner
             var hammer = GameArt.Get("hammer");
             // The hammer is drawn after the crack so it overlaps it. When its art is missing, it

@@ -20,7 +20,7 @@ internal static partial class WeatherIcons
                 // edge also darken by up to a quarter.
                 var b = Mathf.Lerp(1.1f, 0.65f, Mathf.Clamp01((y - 36f) / 26f)) * (0.75f + 0.25f * Mathf.Clamp01(d / 2f));
                 return new Color(0.5f * b, 0.53f * b, 0.58f * b, 1f);
-            }, outline: 0.6f);
+            }, shadow: 0.6f);
         GlowLine(canvas, (x, y) => Strokes(x, y, 1.1f,
                 new Vector4(31, 44, 27.5f, 48.5f), new Vector4(27.5f, 48.5f, 31, 53),
                 new Vector4(33, 48, 36.5f, 52.5f), new Vector4(36.5f, 52.5f, 33, 57)),
@@ -54,7 +54,7 @@ internal static partial class WeatherIcons
                 // Heat peaks at the strike point and is gone 9 units away. It is capped at 80%
                 // orange so the iron still shows through.
                 return Color.Lerp(new Color(l * 0.95f, l, l * 1.08f, 1f), new Color(1f, 0.6f, 0.2f, 1f), heat * 0.8f);
-            }, outline: 0.6f);
+            }, shadow: 0.6f);
 
         // the first stroke: a radial burst of strokes from the strike point
         var spokes = new[] { (-168f, 4f, 15f), (-150, 3f, 21f), (-128, 4f, 17f), (-108, 3f, 24f),
@@ -123,7 +123,7 @@ internal static partial class WeatherIcons
         // ears (behind the head)
         Shape(canvas, (x, y) => Mathf.Min(Mathf.Abs(Circle(x, y, 11, 31, 4)) - 1.1f,
                                           Mathf.Abs(Circle(x, y, 53, 31, 4)) - 1.1f),
-            (_, _, _) => new Color(0.3f, 0.3f, 0.33f, 1f), outline: 0.3f);
+            (_, _, _) => new Color(0.3f, 0.3f, 0.33f, 1f), shadow: 0.3f);
         // cauldron head
         Shape(canvas, (x, y) => Mathf.Max(Ellipse(x, y, BoundsX, BoundsX, 20, 18), 26f - y),
             (x, y, d) =>
@@ -135,14 +135,14 @@ internal static partial class WeatherIcons
                 // by y = 50.
                 var heat = Mathf.Clamp01((y - 40f) / 10f) * 0.5f;
                 return Color.Lerp(new Color(l * 0.95f, l, l * 1.1f, 1f), new Color(0.9f, 0.4f, 0.12f, 1f), heat);
-            }, outline: 0.6f);
+            }, shadow: 0.6f);
         // rim
         Shape(canvas, (x, y) => Ellipse(x, y, BoundsX, 26f, 21.5f, 4.5f),
             (x, y, d) =>
             {
                 var l = Mathf.Lerp(0.75f, 0.4f, Mathf.Clamp01((x - 12f) / 40f));
                 return new Color(l * 0.95f, l, l * 1.08f, 1f);
-            }, outline: 0.3f);
+            }, shadow: 0.3f);
         // broth
         Shape(canvas, (x, y) => Ellipse(x, y, BoundsX, 26f, 18f, 3f),
             (x, y, d) =>
@@ -151,7 +151,7 @@ internal static partial class WeatherIcons
                 // edge.
                 var hot = Mathf.Clamp01(d / 2.5f);
                 return Color.Lerp(new Color(0.75f, 0.38f, 0.12f, 1f), new Color(1f, 0.85f, 0.45f, 1f), hot);
-            }, outline: 0f);
+            }, shadow: 0f);
         // ladle, and one tusk
         Shape(canvas, (x, y) => Mathf.Min(Capsule(x, y, 40, 13, 45.5f, 5.5f, 1.4f),
                                           Mathf.Min(Circle(x, y, 44.5f, 4.5f, 1.8f),
@@ -160,18 +160,18 @@ internal static partial class WeatherIcons
             {
                 var l = 0.8f + 0.2f * Mathf.Clamp01(d / 1.2f);
                 return new Color(0.96f * l, 0.92f * l, 0.8f * l, 1f);
-            }, outline: 0.3f);
+            }, shadow: 0.3f);
         // The opposite cut, y - 26, keeps only what sits above the rim line.
         Shape(canvas, (x, y) => Mathf.Max(Capsule(x, y, 35, 25, 40.5f, 14, 4.2f), y - 26f),
             (x, y, d) =>
             {
                 var l = Mathf.Lerp(1.1f, 0.65f, Mathf.Clamp01((x - 33f) / 12f)) * (0.8f + 0.2f * Mathf.Clamp01(d / 2f));
                 return new Color(0.68f * l, 0.3f * l, 0.16f * l, 1f);
-            }, outline: 0.4f);
+            }, shadow: 0.4f);
 
         // stand legs, crossed logs and flames
         Shape(canvas, (x, y) => Mathf.Min(Capsule(x, y, 20, 45, 17, 53, 1.8f), Capsule(x, y, 44, 45, 47, 53, 1.8f)),
-            (_, _, _) => new Color(0.24f, 0.24f, 0.27f, 1f), outline: 0.3f);
+            (_, _, _) => new Color(0.24f, 0.24f, 0.27f, 1f), shadow: 0.3f);
         Shape(canvas, (x, y) => Mathf.Min(Capsule(x, y, 15, 61, 47, 57.5f, 2f), Capsule(x, y, 17, 57.5f, 49, 61, 2f)),
             (x, y, d) =>
             {
@@ -181,7 +181,7 @@ internal static partial class WeatherIcons
                 var l = 0.7f + 0.3f * Mathf.Clamp01(d / 1.2f);
                 return Color.Lerp(new Color(0.42f * l, 0.27f * l, 0.15f * l, 1f),
                                   new Color(1f, 0.55f, 0.15f, 1f), under * 0.8f);
-            }, outline: 0.4f);
+            }, shadow: 0.4f);
         Flame(canvas, 24f, 60f, 6f, 9f, -2f);
         Flame(canvas, 40f, 60f, 6f, 9f, 2f);
         Flame(canvas, BoundsX, 60f, 8f, 11f, 0f);
@@ -324,13 +324,13 @@ internal static partial class WeatherIcons
                 var l = Mathf.Lerp(1f, 0.6f, Mathf.Clamp01((y - 49f) / 9f))
                         * (0.8f + 0.2f * Mathf.Clamp01(d / 1.5f));
                 return new Color(0.5f * l, 0.32f * l, 0.18f * l, 1f);
-            }, outline: 0.6f);
+            }, shadow: 0.6f);
         Shape(canvas, (x, y) => Mathf.Min(Capsule(x, y, 40, 5, 40, 51, 1.4f), Capsule(x, y, 26, 13.5f, 54, 6.5f, 1.3f)),
             (x, y, d) =>
             {
                 var l = 0.75f + 0.25f * Mathf.Clamp01(d / 1f);
                 return new Color(0.45f * l, 0.3f * l, 0.17f * l, 1f);
-            }, outline: 0.6f);
+            }, shadow: 0.6f);
         Shape(canvas, TrimmedSail,
             (x, y, d) =>
             {
@@ -347,7 +347,7 @@ internal static partial class WeatherIcons
                     * Mathf.Lerp(1.05f, 0.85f, Mathf.Clamp01((y - 12f) / 36f));
                 l *= 0.85f + 0.15f * Mathf.Clamp01(d / 1.5f);
                 return new Color(cream.r * l, cream.g * l, cream.b * l, 1f);
-            }, outline: 0.5f);
+            }, shadow: 0.5f);
         foreach (var (y, x0, x1, r, width) in new[] { (23f, 3f, 17f, 3f, 1.2f), (36f, 2f, 19f, 3.8f, 1.5f) })
             GlowLine(canvas, (px, py) => Slanted(px, py, x1, y, (sx, sy) => Gust(sx, sy, y, x0, x1, r, width)), gold, white, 3.5f, 0.7f);
         Sparkle(canvas, 9f, 49f, 2.5f, gold);
@@ -393,13 +393,13 @@ internal static partial class WeatherIcons
                 var l = Mathf.Lerp(1f, 0.6f, Mathf.Clamp01((y - 49f) / 9f))
                         * (0.8f + 0.2f * Mathf.Clamp01(d / 1.5f));
                 return new Color(0.5f * l, 0.32f * l, 0.18f * l, 1f);
-            }, outline: 0.6f);
+            }, shadow: 0.6f);
         Shape(canvas, (x, y) => Mathf.Min(Capsule(x, y, 40, 5, 40, 51, 1.4f), Capsule(x, y, 23, 10, 57, 10, 1.3f)),
             (x, y, d) =>
             {
                 var l = 0.75f + 0.25f * Mathf.Clamp01(d / 1f);
                 return new Color(0.45f * l, 0.3f * l, 0.17f * l, 1f);
-            }, outline: 0.6f);
+            }, shadow: 0.6f);
         Shape(canvas, FairWindSail,
             (x, y, d) =>
             {
@@ -411,7 +411,7 @@ internal static partial class WeatherIcons
                     * Mathf.Lerp(1.05f, 0.85f, Mathf.Clamp01((y - 12f) / 36f));
                 l *= 0.85f + 0.15f * Mathf.Clamp01(d / 1.5f);
                 return new Color(cream.r * l, cream.g * l, cream.b * l, 1f);
-            }, outline: 0.5f);
+            }, shadow: 0.5f);
         foreach (var (y, x0, x1, r, width) in new[] { (24f, 4f, 16f, 3.5f, 1.2f), (37f, 3f, 19f, 4.5f, 1.5f) })
             GlowLine(canvas, (px, py) => Gust(px, py, y, x0, x1, r, width), gold, white, 3.5f, 0.7f);
         Sparkle(canvas, 9f, 49f, 2.5f, gold);

@@ -34,8 +34,8 @@ namespace LanleRel.TempestRite.Domain
                     Polygon(x, y, GroundingEarth) + 0.5f),
                 leaf,
                 new Color(0.85f, 1f, 0.7f),
-                brightness: 3.5f,
-                alpha: 0.7f);
+                width: 3.5f,
+                strength: 0.7f);
 
             // A glowing ring around the top of the block.
             Ellipses(canvas, BoundsX, 46f, 22f, 5.5f, leaf);
@@ -119,14 +119,14 @@ namespace LanleRel.TempestRite.Domain
             // picture has no shield and only the ring and sparkles.
             if (shield != null)
             {
-                canvas.Draw(shield, offsetX: BoundsRy, offsetY: BoundsRy, drawWidth: 44f, drawHeight: 44f);
+                canvas.Draw(shield, x: BoundsRy, y: BoundsRy, w: 44f, h: 44f);
             }
             else
             {
                 Pixels wood = GameArt.Get("shield_wood0");
                 if (wood != null)
                 {
-                    canvas.Draw(wood, offsetX: BoundsRy, offsetY: BoundsRy, drawWidth: 44f, drawHeight: 44f);
+                    canvas.Draw(wood, x: BoundsRy, y: BoundsRy, w: 44f, h: 44f);
                 }
             }
 
@@ -222,13 +222,13 @@ namespace LanleRel.TempestRite.Domain
                     new Color(0.2f * lit, 0.15f * lit, 0.25f * lit, 1f),
                     new Color(1f, 0.72f, 0.3f, 1f),
                     undersun * 0.7f);
-            }, shininess: 0f);
+            }, shadow: 0f);
 
             // Motes drifting around the light
             Sparkle(canvas, 26f, 14f, 2f, gold);
             Sparkle(canvas, 40f, 19f, 1.6f, gold);
             // Runs last so the edge fade also covers everything drawn above.
-            canvas.FadeEdges(9f, falling: false, featherRim: 16f);
+            canvas.FadeEdges(9f, top: false, corner: 16f);
         }
 
         /// <summary>
@@ -249,8 +249,8 @@ namespace LanleRel.TempestRite.Domain
                     (x, y) => Arc(x, y, BoundsX, BoundsX, 22f, from, to, 1.3f),
                     bloom,
                     green,
-                    brightness: 3.5f,
-                    alpha: 0.55f);
+                    width: 3.5f,
+                    strength: 0.55f);
 
                 // Leaves along the arc
                 for (float step = from + 25f; step < to - BoundsRy; step += 40f)
@@ -267,7 +267,7 @@ namespace LanleRel.TempestRite.Domain
                         canvas,
                         (x, y) => Leaf(x, y, at.x, at.y, -angle - 35f, 7f),
                         (x, y, depth) => LeafColor(depth),
-                        shininess: 0.3f);
+                        shadow: 0.3f);
                 }
 
                 // A larger leaf at the end of the arc
@@ -279,7 +279,7 @@ namespace LanleRel.TempestRite.Domain
                     canvas,
                     (x, y) => Leaf(x, y, tip.x, tip.y, tipAngle, 9f),
                     (x, y, depth) => LeafColor(depth),
-                    shininess: 0.3f);
+                    shadow: 0.3f);
             }
 
             // The glowing stem rising to the bud
@@ -289,13 +289,13 @@ namespace LanleRel.TempestRite.Domain
                 (x, y) => Polyline(x, y, new[] { new Vector2(BoundsX, 44f), new Vector2(32.5f, 36f), new Vector2(BoundsX, 26f) }, 1.2f),
                 bloom,
                 green,
-                brightness: 2.5f,
-                alpha: 0.4f);
+                width: 2.5f,
+                strength: 0.4f);
 
             // The bud's two lobes, its two sepals and its tip
-            Shape(canvas, (x, y) => Mathf.Min(Leaf(x, y, 32.3f, 37f, -25f, 11f), Leaf(x, y, 32.3f, 37f, -155f, 11f)), (x, y, depth) => LeafColor(depth), shininess: 0.3f);
-            Shape(canvas, (x, y) => Mathf.Min(Leaf(x, y, 32.2f, 30f, -45f, 8f), Leaf(x, y, 32.2f, 30f, -135f, 8f)), (x, y, depth) => LeafColor(depth), shininess: 0.3f);
-            Shape(canvas, (x, y) => Leaf(x, y, BoundsX, 26.5f, -90f, 6f), (x, y, depth) => LeafColor(depth), shininess: 0.3f);
+            Shape(canvas, (x, y) => Mathf.Min(Leaf(x, y, 32.3f, 37f, -25f, 11f), Leaf(x, y, 32.3f, 37f, -155f, 11f)), (x, y, depth) => LeafColor(depth), shadow: 0.3f);
+            Shape(canvas, (x, y) => Mathf.Min(Leaf(x, y, 32.2f, 30f, -45f, 8f), Leaf(x, y, 32.2f, 30f, -135f, 8f)), (x, y, depth) => LeafColor(depth), shadow: 0.3f);
+            Shape(canvas, (x, y) => Leaf(x, y, BoundsX, 26.5f, -90f, 6f), (x, y, depth) => LeafColor(depth), shadow: 0.3f);
 
             Sparkle(canvas, 52f, 52f, 2.5f, bloom);
             Sparkle(canvas, 12f, 12f, 2.5f, bloom);
@@ -359,7 +359,7 @@ namespace LanleRel.TempestRite.Domain
             Pixels block = GameArt.Get("iron");
             if (block != null)
             {
-                canvas.Draw(block, offsetX: BoundsRx, offsetY: BoundsX, drawWidth: 34f, drawHeight: 34f, tint: new Color(1f, 0.82f, 0.65f));
+                canvas.Draw(block, x: BoundsRx, y: BoundsX, w: 34f, h: 34f, tint: new Color(1f, 0.82f, 0.65f));
             }
 
             // The game's iron sword drawn twice and cut across: one half in place, the other
@@ -370,9 +370,9 @@ namespace LanleRel.TempestRite.Domain
                 // span keeps this copy where vd is below 0.52, with a ramp 1/60 wide. The second
                 // copy keeps only vd above 0.57, so the band in between is left empty as the
                 // break.
-                canvas.Draw(blade, offsetX: 0f, offsetY: 6f, drawWidth: 50f, drawHeight: 50f, span: (u, v) => Mathf.Clamp01((0.52f - vd(u, v)) * 60f));
+                canvas.Draw(blade, x: 0f, y: 6f, w: 50f, h: 50f, mask: (u, v) => Mathf.Clamp01((0.52f - vd(u, v)) * 60f));
                 // This half is shifted and turned 16° so the two pieces separate at the cut.
-                canvas.Draw(blade, offsetX: 7f, offsetY: -3f, drawWidth: 50f, drawHeight: 50f, angle: 16f, span: (u, v) => Mathf.Clamp01((vd(u, v) - 0.57f) * 60f));
+                canvas.Draw(blade, x: 7f, y: -3f, w: 50f, h: 50f, angle: 16f, mask: (u, v) => Mathf.Clamp01((vd(u, v) - 0.57f) * 60f));
             }
 
             // The shards broken off the blade, each with a hot glow
@@ -420,7 +420,7 @@ namespace LanleRel.TempestRite.Domain
                 // lies within 0.12 of a ring.
                 float seam = Mathf.Abs(Mathf.Repeat(Mathf.Sqrt((x - BoundsX) * (x - BoundsX) / 225f + (y - 44f) * (y - 44f) / 25f) * 5f, 1f) - 0.5f) < 0.12f ? 0.82f : 1f;
                 return new Color(0.9f * seam, 0.76f * seam, 0.54f * seam, 1f);
-            }, shininess: 0f);
+            }, shadow: 0f);
 
             // A glow over the cut face
             Glow(canvas, BoundsX, 44f, 8f, verdant, 0.6f);
@@ -431,8 +431,8 @@ namespace LanleRel.TempestRite.Domain
                 (x, y) => Polyline(x, y, ElderStem, 1.2f),
                 verdant,
                 new Color(0.45f, 0.75f, 0.3f),
-                brightness: 3f,
-                alpha: 0.5f);
+                width: 3f,
+                strength: 0.5f);
 
             // The leaves on the stem
             foreach (var leaf in ElderLeaves)
@@ -441,7 +441,7 @@ namespace LanleRel.TempestRite.Domain
                     canvas,
                     (x, y) => ElderLeaf(x, y, leaf),
                     (x, y, depth) => new Color(Mathf.Lerp(0.3f, 0.62f, Mathf.Clamp01(depth / 2.2f)), Mathf.Lerp(0.6f, 0.95f, Mathf.Clamp01(depth / 2.2f)), Mathf.Lerp(0.18f, 0.38f, Mathf.Clamp01(depth / 2.2f)), 1f),
-                    shininess: 0.35f);
+                    shadow: 0.35f);
             }
 
             Sparkle(canvas, 13f, 18f, 3.5f, seed);
@@ -472,7 +472,7 @@ namespace LanleRel.TempestRite.Domain
             Glow(canvas, BoundsX, 48f, 26f, glow, 0.6f);
 
             // A faint ring of light under the feather
-            GlowLine(canvas, (x, y) => Mathf.Abs(Ellipse(x, y, BoundsX, 51f, 20f, 5.5f)) - 0.5f, glow, new Color(0.9f, 0.95f, 1f, 0.7f), brightness: 3f, alpha: 0.45f);
+            GlowLine(canvas, (x, y) => Mathf.Abs(Ellipse(x, y, BoundsX, 51f, 20f, 5.5f)) - 0.5f, glow, new Color(0.9f, 0.95f, 1f, 0.7f), width: 3f, strength: 0.45f);
 
             // The feather, with three short streaks above it.
             Feather(canvas, BoundsX, 48f, 40f, 1.3f, glow, 1.3f);
@@ -487,8 +487,8 @@ namespace LanleRel.TempestRite.Domain
                     (x, y) => Capsule(x, y, sx, top, sx, top + 8f, 0.5f),
                     glow,
                     new Color(1f, 1f, 1f, 0.6f),
-                    brightness: 2.5f,
-                    alpha: 0.3f);
+                    width: 2.5f,
+                    strength: 0.3f);
             }
 
             // The heart with its pink glow.
@@ -497,7 +497,7 @@ namespace LanleRel.TempestRite.Domain
 
             Sparkle(canvas, 52f, 22f, 2.5f, glow);
             Sparkle(canvas, 11f, BoundsX, 2f, glow);
-            canvas.FadeEdges(5f, falling: false, featherRim: 6f);
+            canvas.FadeEdges(5f, top: false, corner: 6f);
         }
 
         /// <summary>
@@ -520,7 +520,7 @@ namespace LanleRel.TempestRite.Domain
                     float hood = 0.18f + 0.1f * Mathf.Clamp01(depth / 3f);
                     return new Color(hood, hood * 0.95f, hood * 1.1f, 1f);
                 },
-                shininess: 0.6f);
+                shadow: 0.6f);
 
             // The glowing red eyes
             Glow(canvas, 40.5f, 21f, 3.5f, new Color(1f, 0.2f, 0.1f), 0.9f);
@@ -538,8 +538,8 @@ namespace LanleRel.TempestRite.Domain
                 (x, y) => Mathf.Abs(Circle(x, y, 44f, 20f, 15f)) - 0.6f,
                 eye,
                 new Color(0.85f, 0.92f, 1f),
-                brightness: 3f,
-                alpha: 0.6f);
+                width: 3f,
+                strength: 0.6f);
 
             // The compass's four cardinal spikes
             foreach (float spike in new[] { 0f, 90f, 180f, 270f })
@@ -551,8 +551,8 @@ namespace LanleRel.TempestRite.Domain
                     (x, y) => Capsule(x, y, 44f + spikeX * 12f, 20f + spikeY * 12f, 44f + spikeX * 18f, 20f + spikeY * 18f, 0.7f),
                     eye,
                     new Color(0.85f, 0.92f, 1f),
-                    brightness: 2.5f,
-                    alpha: 0.5f);
+                    width: 2.5f,
+                    strength: 0.5f);
             }
 
             // The arrow's trail of light
@@ -561,8 +561,8 @@ namespace LanleRel.TempestRite.Domain
                 (x, y) => Capsule(x, y, 4f, 60f, 18f, 46f, 0.8f),
                 eye,
                 new Color(0.8f, 0.9f, 1f, 0.6f),
-                brightness: 4f,
-                alpha: 0.4f);
+                width: 4f,
+                strength: 0.4f);
 
             // The arrow: a wooden shaft, a steel head and pale fletching
             Shape(
@@ -573,7 +573,7 @@ namespace LanleRel.TempestRite.Domain
                     float lit = 0.75f + 0.3f * Mathf.Clamp01(depth / 1.2f);
                     return new Color(0.55f * lit, 0.38f * lit, 0.22f * lit, 1f);
                 },
-                shininess: 0.5f);
+                shadow: 0.5f);
             Shape(
                 canvas,
                 (x, y) => Polygon(x, y, new[] { new Vector2(30f, 29f), new Vector2(39f, 25f), new Vector2(35f, 34f) }),
@@ -582,14 +582,14 @@ namespace LanleRel.TempestRite.Domain
                     float lit = 0.7f + 0.4f * Mathf.Clamp01(depth / 1.5f);
                     return new Color(0.68f * lit, 0.74f * lit, 0.82f * lit, 1f);
                 },
-                shininess: 0.5f);
+                shadow: 0.5f);
             Shape(
                 canvas,
                 (x, y) => Mathf.Min(
                     Polygon(x, y, new[] { new Vector2(12f, 52f), new Vector2(7f, 51f), new Vector2(15f, 46f) }),
                     Polygon(x, y, new[] { new Vector2(12f, 52f), new Vector2(13f, 57f), new Vector2(18f, 49f) })),
                 (x, y, depth) => new Color(0.82f, 0.82f, 0.86f, 1f),
-                shininess: 0.4f);
+                shadow: 0.4f);
             Sparkle(canvas, 22f, 12f, 2.5f, eye);
         }
     }

@@ -151,6 +151,10 @@ internal static partial class WeatherIcons
         canvas.FadeEdges(4f, false, 4f);
     }
 
+    private static float DistanceToSegment(Vector2 p, Vector2 a, Vector2 b) => Capsule(p.x, p.y, a.x, a.y, b.x, b.y, 0f);
+
+    private static float SegmentRegion(float x, float y, Vector2 a, Vector2 b, float r) => Capsule(x, y, a.x, a.y, b.x, b.y, r);
+
     #endregion
 
     #region Roundfire — Primal Hearth
@@ -418,6 +422,10 @@ internal static partial class WeatherIcons
         Sparkle(canvas, 22, 30, 2.0f, glow);
         canvas.FadeEdges(4f, false, 4f);
     }
+
+    // An ellipse about c with half-axes rx along the unit vector axis and ry across it.
+    private static float EllipseRegion(Vector2 p, Vector2 c, Vector2 axis, float rx, float ry) =>
+        Ellipse(Vector2.Dot(p - c, axis), Vector2.Dot(p - c, new Vector2(-axis.y, axis.x)), 0f, 0f, rx, ry);
 
     #endregion
 }

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using LanleRel.TempestRite.Settings.Constants;
+using static LanleRel.TempestRite.Settings.Constants;
 using UnityEngine;
 
 namespace LanleRel.TempestRite.Domain
@@ -303,7 +303,7 @@ namespace LanleRel.TempestRite.Domain
         /// Unknown kinds fall back to Atmospheric. So an unknown kind is coloured like weather, and
         /// Ends treats it as Atmospheric too, though it is never ended because it has no slot.
         /// </summary>
-        internal static RiteGroup Group(WeatherKind kind)
+        internal static RiteGroup Group(this WeatherKind kind)
         {
             return Rites.TryGetValue(kind, out Rite rite) ? rite.Group : RiteGroup.Atmospheric;
         }
@@ -330,7 +330,7 @@ namespace LanleRel.TempestRite.Domain
         /// Flavour and Performed fall back to this, so a kind with no entry in Rites and no line of
         /// its own gives an empty text.
         /// </summary>
-        internal static string Plain(WeatherKind kind)
+        internal static string Plain(this WeatherKind kind)
         {
             return Rites.TryGetValue(kind, out Rite rite) ? rite.Plain : string.Empty;
         }
@@ -514,7 +514,7 @@ namespace LanleRel.TempestRite.Domain
         }
 
         // A forecast's name wrapped in its group's colour tag.
-        internal static string Colored(WeatherKind kind)
+        internal static string Colored(this WeatherKind kind)
         {
             // This uses Unity rich text. The colour comes from ColorHex and the name from Name, so
             // an unknown kind gives an empty name in the Atmospheric shade.

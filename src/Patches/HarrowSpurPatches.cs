@@ -1,7 +1,7 @@
 using HarmonyLib;
 using LanleRel.TempestRite.Common;
 using LanleRel.TempestRite.Domain;
-using LanleRel.TempestRite.Settings.Constants;
+using static LanleRel.TempestRite.Settings.Constants;
 using UnityEngine;
 
 namespace LanleRel.TempestRite.Patches

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using HarmonyLib;
 using LanleRel.TempestRite.Common;
 using LanleRel.TempestRite.Domain;
-using LanleRel.TempestRite.Settings.Constants;
+using static LanleRel.TempestRite.Settings.Constants;
 using UnityEngine;
 
 namespace LanleRel.TempestRite.Patches

@@ -157,7 +157,7 @@ namespace LanleRel.TempestRite.Patches
                     var character = __instance.m_character;
                     if (__result == null || !character) return;
                     if (!IncursionArena.IsRagnarokBoss(character)
-                        && HoardBaneArena.RoleOf(character) != HoardBaneBoss.Lindvaett) return;
+                        && HoardBaneArena.RoleOf(character) != HoardBaneArena.BossRole) return;
 
                     // Rite bosses and the Lindvaett drop no trophies, and every other drop is
                     // kept.

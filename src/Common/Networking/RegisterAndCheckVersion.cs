@@ -22,7 +22,7 @@ static class RegisterAndCheckVersion
 		peer.m_rpc.Register<ZPackage>("TempestRite_VersionCheck", RpcHandlers.RPC_VersionCheck);
 		Plugin.ModLogger.LogInfo("Invoking version check");
 		ZPackage version = new();
-		version.Write(Plugin.ModVersion);
+		version.Write(Settings.Constants.Plugin.ModVersion);
 		peer.m_rpc.Invoke("TempestRite_VersionCheck", version);
 	}
 }

@@ -21,7 +21,7 @@ static class RequireMod
 				return true;
 			}
 
-			Plugin.ModLogger.LogWarning($"Peer ({rpc.GetPeerHostName()}) doesn't have TempestRite {Plugin.ModVersion}, disconnecting...");
+			Plugin.ModLogger.LogWarning($"Peer ({rpc.GetPeerHostName()}) doesn't have TempestRite {Settings.Constants.Plugin.ModVersion}, disconnecting...");
 			rpc.Invoke("Error", (int)ZNet.ConnectionStatus.ErrorVersion);
 
 			return false;
@@ -42,7 +42,7 @@ static class RequireMod
 			return true;
 		}
 
-		Plugin.ModLogger.LogWarning($"The server doesn't have TempestRite {Plugin.ModVersion}, disconnecting...");
+		Plugin.ModLogger.LogWarning($"The server doesn't have TempestRite {Settings.Constants.Plugin.ModVersion}, disconnecting...");
 		ZNet.m_connectionStatus = ZNet.ConnectionStatus.ErrorVersion;
 
 		return false;

@@ -61,15 +61,15 @@ static class RpcHandlers
 		if (!isServer)
 		{
 			_serverVersionReceived = true;
-			_serverVersionMatches = version == Plugin.ModVersion;
+			_serverVersionMatches = version == Settings.Constants.Plugin.ModVersion;
 		}
 
-		Plugin.ModLogger.LogInfo($"Version check, local: {Plugin.ModVersion}, remote: {version}");
+		Plugin.ModLogger.LogInfo($"Version check, local: {Settings.Constants.Plugin.ModVersion}, remote: {version}");
 
-		if (version != Plugin.ModVersion)
+		if (version != Settings.Constants.Plugin.ModVersion)
 		{
 			// Installed is the local version and Needed is the remote one.
-			Plugin.ConnectionError = Plugin.ModName + " Installed: " + Plugin.ModVersion + "\n Needed: " + version;
+			Plugin.ConnectionError = Settings.Constants.Plugin.ModName + " Installed: " + Settings.Constants.Plugin.ModVersion + "\n Needed: " + version;
 
 			// A client only records the mismatch. RequireMod refuses the join when peer info
 			// arrives.
@@ -83,7 +83,7 @@ static class RpcHandlers
 		}
 		else if (!isServer)
 		{
-			Plugin.ModLogger.LogInfo($"Server uses TempestRite {Plugin.ModVersion}; rites are shared through the server.");
+			Plugin.ModLogger.LogInfo($"Server uses TempestRite {Settings.Constants.Plugin.ModVersion}; rites are shared through the server.");
 		}
 		else
 		{

@@ -50,7 +50,7 @@ internal static class WeatherOwnership
     /// and the prefab table is not even built.
     /// </summary>
     private static bool AnyRite(bool weather) =>
-        weather || WeatherState.Active(EffectSlot.Daylight) is not EffectState.Ended || WeatherState.IsActive(WeatherKind.Verdant)
+        weather || WeatherState.Active(EffectSlot.Daylight) is not WeatherKind.None || WeatherState.IsActive(WeatherKind.Verdant)
         || WeatherState.IsActive(WeatherKind.Packward) || WeatherState.IsActive(WeatherKind.Carrion) || WeatherState.IsActive(WeatherKind.VatBoil)
         || WeatherState.IsActive(WeatherKind.PitchBellows) || WeatherState.IsActive(WeatherKind.Kindred) || WeatherState.IsActive(WeatherKind.HarrowSpur)
         || WeatherState.IsActive(WeatherKind.SentrySight) || WeatherState.IsActive(WeatherKind.TaprootSurge) || WeatherState.IsActive(WeatherKind.MantleAnchor)
@@ -74,7 +74,7 @@ internal static class WeatherOwnership
         // are; the other kinds depend on a rite reaching this position.
         return kind switch
         {
-            Kind.Spawner        => weatherHere || WeatherState.Active(EffectSlot.Daylight) is not EffectState.Ended,
+            Kind.Spawner        => weatherHere || WeatherState.Active(EffectSlot.Daylight) is not WeatherKind.None,
             Kind.Fire           => weatherHere,
             Kind.Growing        => WeatherState.Reaches(WeatherKind.Verdant, position) || RiteSpeedup.Owed(zdo, position),
             Kind.Creature       => (WeatherState.Reaches(WeatherKind.Packward, position, CreatureMargin) && CreatureRites.Steered(zdo, WeatherKind.Packward))
@@ -83,8 +83,8 @@ internal static class WeatherOwnership
                                    || (zdo.GetBool(ZDOVars.s_tamed, false) && RiteSpeedup.Owed(zdo, position)),
             Kind.Station        => WeatherState.Reaches(RiteSpeedup.KindOf(zdo.GetPrefab()), position) || RiteSpeedup.Owed(zdo, position),
             Kind.Nest           => SpawnerSpur.Reaches(zdo.GetPrefab(), position),
-            Kind.Lure           => WeatherState.Active(EffectSlot.Daylight) is not EffectState.Ended || WeatherState.Reaches(WeatherKind.PrimalHearth, position),
-            Kind.Lured          => WeatherState.Active(EffectSlot.Daylight) is not EffectState.Ended || WeatherState.Reaches(WeatherKind.PrimalHearth, position, LuredMargin),
+            Kind.Lure           => WeatherState.Active(EffectSlot.Daylight) is not WeatherKind.None || WeatherState.Reaches(WeatherKind.PrimalHearth, position),
+            Kind.Lured          => WeatherState.Active(EffectSlot.Daylight) is not WeatherKind.None || WeatherState.Reaches(WeatherKind.PrimalHearth, position, LuredMargin),
             _                   => false,
         };
     }
@@ -93,7 +93,7 @@ internal static class WeatherOwnership
     /// without the mod are given to this peer instead.</summary>
     internal static void AfterServerRelease(ZDOMan zdoMan, Vector3 referencePosition, long uid)
     {
-        bool weather = WeatherState.Active(EffectSlot.Weather) is not EffectState.Ended;
+        bool weather = WeatherState.Active(EffectSlot.Weather) is not WeatherKind.None;
         // The weather flag is worked out once here and passed on, so every object in this call
         // sees the same answer.
         if (!AnyRite(weather) || !Prefabs())
@@ -137,7 +137,7 @@ internal static class WeatherOwnership
 
             // Weather counts here only if it is running and this object's biome is one the config
             // includes.
-            bool weatherHere = weather && biomes.Includes(WorldGenerator.instance.GetBiome(at));
+            bool weatherHere = weather && biomes.Includes((int)WorldGenerator.instance.GetBiome(at));
 
             // Squared distances avoid a square root; with the zone range of 96 an object is kept
             // up to 9216 squared metres away.

@@ -57,7 +57,7 @@ namespace LanleRel.ChestKit.Common
             return name;
         }
 
-        public static string KeyName(KeyCode key)
+        public static string KeyName(this KeyCode key)
         {
             string text = ZInput.KeyCodeToDisplayName(key);
             // Falls back to the key code's own name when the display name is empty or still an

@@ -184,7 +184,7 @@ internal static class PanelOverlay
     // ScrollContent builds a content column inside a clipped viewport with a copy of Valheim's scrollbar.
     public static RectTransform ScrollContent(InventoryGui gui, RectTransform area, float sensitivity)
     {
-        var viewport = UiParts.Child(area, "Viewport");
+        var viewport = UiParts.Child(area, "Viewport", 0f);
         viewport.gameObject.AddComponent<RectMask2D>();
         viewport.gameObject.AddComponent<Image>().color = Color.clear;
         var content = new GameObject("Items", typeof(RectTransform));

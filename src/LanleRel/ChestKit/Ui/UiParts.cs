@@ -410,6 +410,11 @@ internal static class UiParts
         image.raycastTarget = false;
     }
 
+    /// <summary>
+    /// The transform as the kind it was made with; UI objects are made with a RectTransform.
+    /// </summary>
+    public static T As<T>(this Transform transform) where T : Transform => (T)transform;
+
     public static RectTransform Child(Transform parent, string name, float inset)
     {
         GameObject gameObject = new(name, typeof(RectTransform));
