@@ -15,6 +15,8 @@ namespace TempestRite.Host
 
         private readonly List<GameObject> _world = new List<GameObject>();
         private GameObject _pluginObject;
+        // Prefabs hang under an inactive object, so they don't run themselves; their clones do.
+        private GameObject _prefabs;
 
         public Plugin Plugin { get; private set; }
         public Player Player { get; private set; }
@@ -37,6 +39,18 @@ namespace TempestRite.Host
             ZNet.SetServer(true, worldName);
             Add<ZNet>("_NetworkManager");
             Add<ZNetScene>("_ZNetScene");
+            _prefabs = new GameObject("_Prefabs");
+            _prefabs.SetActive(false);
+            _world.Add(_prefabs);
+            // The prefabs that the plug-in looks up by name.
+            Prefab("guard_stone", typeof(PrivateArea));
+            Prefab("piece_workbench", typeof(CraftingStation));
+            Prefab("forge", typeof(CraftingStation));
+            Prefab("fire_pit", typeof(Fireplace));
+            Prefab("portal_wood", typeof(TeleportWorld));
+            Prefab("vfx_HitSparks", typeof(ParticleSystem));
+            Prefab("fx_GP_Activation", typeof(ParticleSystem));
+            Prefab("sfx_secretfound", typeof(AudioSource), typeof(ZSFX));
             Add<ObjectDB>("_ObjectDB");
             Add<EnvMan>("_EnvMan");
             Add<Game>("_GameMain");
@@ -52,6 +66,16 @@ namespace TempestRite.Host
             Player = player.AddComponent<Player>();
             Player.m_localPlayer = Player;
             _world.Add(player);
+        }
+
+        /// <summary>Adds a prefab to ZNetScene, as the game's scene holds it.</summary>
+        public GameObject Prefab(string name, params System.Type[] components)
+        {
+            var prefab = new GameObject(name);
+            prefab.transform.SetParent(_prefabs.transform);
+            foreach (var component in components) prefab.AddComponent(component);
+            ZNetScene.instance.m_prefabs.Add(prefab);
+            return prefab;
         }
 
         private void Add<T>(string name) where T : MonoBehaviour
