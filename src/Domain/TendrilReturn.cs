@@ -22,6 +22,7 @@ internal static class TendrilReturn
     const float TrailPerMeter = 14f;
     const float TrailFade     = 1.5f;
     const float EquipWaitSeconds = 3f;
+    const float GiveUpSeconds = 20f;   // never chase an item forever
 
     static readonly Color Green = new(0.55f, 1f, 0.45f);
     static readonly Color Pale  = new(0.85f, 1f, 0.8f);
@@ -263,9 +264,9 @@ internal static class TendrilReturn
                 continue;
             }
 
-            // If the player is gone or dead, the weapon is dropped where it is, with its physics
-            // restored.
-            if (gone)
+            // If the player is gone or dead, or the flight has run too long, the weapon is dropped
+            // where it is, with its physics restored.
+            if (gone || Time.time - flight.Started > GiveUpSeconds)
             {
                 Flights.RemoveAt(i);
                 EndTrail(flight);

@@ -1,8 +1,8 @@
-using System;
 using BepInEx.Logging;
 using HarmonyLib;
 using LanleRel.ChestKit.Controls;
 using LanleRel.ChestKit.Data;
+using LanleRel.TempestRite.Domain;
 
 namespace LanleRel.ChestKit
 {
@@ -18,8 +18,8 @@ namespace LanleRel.ChestKit
         {
             Logger = logger;
             ControlsMenu.Patch(harmony);
-            // The mod lists no chest keys that other players may write, so their updates are ignored.
-            ChestWrite.Setup(harmony.Id, _ => true, Array.Empty<int>);
+            // Other players may write the obliterator's switch, and nothing else.
+            ChestWrite.Setup(harmony.Id, container => ObliteratorKeys.IsObliteratorHatch(container, out _), ObliteratorSwitch.WritableKeys);
             ChestWrite.Patch(harmony);
         }
     }
