@@ -24,7 +24,7 @@ namespace LanleRel.TempestRite
     /// or clients and server will disagree about compatibility.
     /// </summary>
     [BepInPlugin("LanleRel.TempestRite", "TempestRite", "1.0.2")]
-    [BepInDependency("HoverAuthor.AzuHoverStats", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(Patches.AzuHoverStatsPatches.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
         // Checks the configuration file for outside changes on this interval, in seconds.

@@ -108,8 +108,8 @@ namespace LanleRel.TempestRite.Domain
                 package.Write(count);
             }
             // The host is the server itself and calls the handler directly, with its own id as
-            // sender.
-            if (ZNet.instance && ZNet.instance.IsServer()) { RPC_Pull(ZRoutedRpc.instance.m_id, package); }
+            // sender, reading the package from its start.
+            if (ZNet.instance && ZNet.instance.IsServer()) { package.SetPos(0); RPC_Pull(ZRoutedRpc.instance.m_id, package); }
             else { ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "TempestRite_IncursionPull", package); }
         }
 
@@ -124,7 +124,7 @@ namespace LanleRel.TempestRite.Domain
             package.Write(0);
             package.Write(at);
             package.Write(0);
-            if (ZNet.instance && ZNet.instance.IsServer()) { RPC_Pull(ZRoutedRpc.instance.m_id, package); }
+            if (ZNet.instance && ZNet.instance.IsServer()) { package.SetPos(0); RPC_Pull(ZRoutedRpc.instance.m_id, package); }
             else { ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "TempestRite_IncursionPull", package); }
         }
 

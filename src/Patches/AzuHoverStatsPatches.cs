@@ -24,7 +24,9 @@ internal static class AzuHoverStatsPatches
     private const string Feature = "AzuHoverStats rite times";
     private const string Utilities = "AzuHoverStats.Utilities";
 
-    internal static bool Installed => Chainloader.PluginInfos.ContainsKey("Azumatt.AzuHoverStats");
+    internal const string Guid = "Azumatt.AzuHoverStats";
+
+    internal static bool Installed => Chainloader.PluginInfos.ContainsKey(Guid);
 
     private static void Replace(double seconds, ref string result)
     {

@@ -48,7 +48,7 @@ internal static class StationHoverPatches
 
             try
             {
-                double minutes = StationWork.FermentedIn(__instance);
+                double minutes = StationWork.FermentedIn(__instance) / 60;
                 // Hours round up, e.g. 90 minutes reads as 2; under 60 shows the "soon" message.
                 if (minutes >= 0)
                     __result += minutes < 60

@@ -28,7 +28,7 @@ internal static class VerdantHoverPatch
 
             //  AzuHoverStats shows its own timer.
             double minutes = AzuHoverStatsPatches.Installed
-                ? -1 : VerdantGrowth.ReadyIn(__instance);
+                ? -1 : VerdantGrowth.ReadyIn(__instance) / 60;
             // A negative value means no time is known, including when AzuHoverStats is installed.
             // Under an hour shows a "soon" message; otherwise hours round up, e.g. 61 minutes
             // reads as 2.
@@ -54,7 +54,7 @@ internal static class VerdantBushHoverPatch
             || !__instance.m_picked) return;
         try
         {
-            double minutes = VerdantGrowth.RegrowsIn(__instance);
+            double minutes = VerdantGrowth.RegrowsIn(__instance) / 60;
             // A negative regrow time means the rite does not apply and the text stays empty.
             if (minutes < 0) return;
             __result = Localization.instance.Localize(__instance.GetHoverName()) + "\n"

@@ -55,6 +55,7 @@ public class Character : MonoBehaviour
     protected float m_currentHealth;
     protected Vector3 m_moveDir;
     protected Vector3 m_currentVel;
+    protected Vector3 m_pushForce;
     protected float m_swimDepth;
 
     protected virtual void Awake()
@@ -84,6 +85,7 @@ public class Character : MonoBehaviour
         UpdateMotion(dt);
         UpdateHeatDamage(dt);
         UpdateHeatEffects(dt);
+        m_seman.Update(dt);
     }
 
     public static List<Character> GetAllCharacters() => s_characters;
@@ -160,10 +162,19 @@ public class Character : MonoBehaviour
         m_noiseRange = Mathf.Max(m_noiseRange, range);
     }
 
+    // Walks along the move direction, and slides with what is left of a push.
     public virtual void UpdateMotion(float dt)
     {
         m_currentVel = m_moveDir * m_speed;
-        transform.position += m_currentVel * dt;
+        transform.position += (m_currentVel + m_pushForce) * dt;
+        m_pushForce *= Mathf.Max(0f, 1f - 5f * dt);
+    }
+
+    // A hit's push sets the character sliding along the hit's direction.
+    public void ApplyPushback(HitData hit)
+    {
+        if (hit.m_pushForce <= 0f) return;
+        m_pushForce += hit.m_dir * (hit.m_pushForce / 50f);
     }
 
     public void UpdateHeatDamage(float dt)
@@ -178,7 +189,7 @@ public class Character : MonoBehaviour
         m_heatTimer = 0f;
         HitData hit = new HitData();
         hit.m_damage.m_fire = GetMaxHealth() * 0.1f * m_lavaHeatLevel;
-        hit.m_hitType = HitData.HitType.Lava;
+        hit.m_hitType = HitData.HitType.LavaDamage;
         hit.m_point = transform.position;
         Damage(hit);
     }
@@ -186,6 +197,9 @@ public class Character : MonoBehaviour
     public void UpdateHeatEffects(float dt)
     {
         if (m_lavaHeatLevel > 0f) m_lavaHeatLevel = Mathf.Max(0f, m_lavaHeatLevel - dt * 0.1f);
+        // The local player's camera shimmers while the lava's heat is on them.
+        if (this == Player.m_localPlayer && GameCamera.instance && GameCamera.instance.m_heatDistortImageEffect)
+            GameCamera.instance.m_heatDistortImageEffect.enabled = m_lavaHeatLevel > 0f;
     }
 
     public void Damage(HitData hit) => RPC_Damage(0L, hit);
@@ -197,6 +211,7 @@ public class Character : MonoBehaviour
         Character attacker = hit.GetAttacker();
         if (m_baseAI) m_baseAI.OnDamaged(hit.GetTotalDamage(), attacker);
         ApplyDamage(hit, true, true, mod);
+        ApplyPushback(hit);
     }
 
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
@@ -268,18 +283,24 @@ public class Humanoid : Character
 
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (m_rightItem == item || m_leftItem == item);
 
+    // What is held shows in the hand.
     public virtual bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null || IsItemEquiped(item)) return false;
         m_rightItem = item;
         item.m_equipped = true;
+        if (m_visEquipment) m_visEquipment.SetRightItem(item.m_dropPrefab ? item.m_dropPrefab.name : "");
         return true;
     }
 
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null) return;
-        if (m_rightItem == item) m_rightItem = null;
+        if (m_rightItem == item)
+        {
+            m_rightItem = null;
+            if (m_visEquipment) m_visEquipment.SetRightItem("");
+        }
         if (m_leftItem == item) m_leftItem = null;
         item.m_equipped = false;
     }
@@ -297,6 +318,9 @@ public class Humanoid : Character
         m_currentAttack = attack;
         attack.Update(0f);
         m_currentAttack = null;
+        // A player's swing wears the weapon.
+        if (weapon.m_shared.m_useDurability && IsPlayer())
+            weapon.m_durability = Mathf.Max(0f, weapon.m_durability - weapon.m_shared.m_useDurabilityDrain * Game.m_durabilityRate);
         return true;
     }
 }
@@ -373,6 +397,8 @@ public class Player : Humanoid
     {
         base.Awake();
         m_faction = Faction.Players;
+        m_autoPickupMask = LayerMask.GetMask("item");
+        m_placeRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
         m_skills = GetComponent<Skills>();
         m_stamina = m_baseStamina;
         SetMaxHealth(m_baseHP);
@@ -396,6 +422,23 @@ public class Player : Humanoid
         UpdateFood(dt, false);
         UpdateStats(dt);
         UpdateEnvStatusEffects(dt);
+        UpdateTeleport(dt);
+        UpdateGroundContact(dt);
+    }
+
+    // On the ground, a landing more than 4 m below the highest point of the time in the air takes
+    // fall damage, as the status effects leave it; the point then drops to the feet.
+    public void UpdateGroundContact(float dt)
+    {
+        float y = transform.position.y;
+        if (!IsOnGround() || m_maxAirAltitude <= y + 4f) return;
+        float damage = Mathf.Clamp01((m_maxAirAltitude - y - 4f) / 16f) * 100f;
+        m_maxAirAltitude = y;
+        m_seman.ModifyFallDamage(damage, ref damage);
+        if (damage <= 0f) return;
+        HitData hit = new HitData { m_point = transform.position, m_dir = Vector3.down };
+        hit.m_damage.m_damage = damage;
+        Damage(hit);
     }
 
     public static List<Player> GetAllPlayers() => s_players;
@@ -456,8 +499,12 @@ public class Player : Humanoid
         SetMaxHealth(m_baseHP + SumFood(food => food.m_health));
     }
 
+    // The weather wets a player and chills them while it is wet or cold; each keeps its effect fresh.
     public void UpdateEnvStatusEffects(float dt)
     {
+        if (EnvMan.s_isWet) m_seman.AddStatusEffect(SEMan.s_statusEffectWet, true);
+        if (EnvMan.s_isCold) m_seman.AddStatusEffect(SEMan.s_statusEffectCold, true);
+        else m_seman.RemoveStatusEffect(SEMan.s_statusEffectCold, true);
     }
 
     private float SumFood(Func<Food, float> value)
@@ -475,7 +522,18 @@ public class Player : Humanoid
         {
             Food food = m_foods[i];
             food.m_time -= dt;
-            if (food.m_time <= 0f) m_foods.RemoveAt(i);
+            if (food.m_time <= 0f)
+            {
+                m_foods.RemoveAt(i);
+                continue;
+            }
+            // A food fades with the time it has left, down to half its full value.
+            ItemDrop.ItemData.SharedData shared = food.m_item?.m_shared;
+            if (shared == null || shared.m_foodBurnTime <= 0f) continue;
+            float value = 0.5f + 0.5f * Mathf.Clamp01(food.m_time / shared.m_foodBurnTime);
+            food.m_health = shared.m_food * value;
+            food.m_stamina = shared.m_foodStamina * value;
+            food.m_eitr = shared.m_foodEitr * value;
         }
     }
 
@@ -594,15 +652,26 @@ public class Player : Humanoid
 
     public void SetCarriesNoTeleportItems(bool carries) => m_carriesNoTeleportItems = carries;
 
+    // A short hop moves the player at once; a distant teleport holds them while the destination loads (UpdateTeleport).
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
         if (IsTeleporting()) return false;
         m_teleportTargetPos = pos;
         m_teleportTargetRot = rot;
         m_teleportTimer = 0f;
-        transform.position = pos;
-        transform.rotation = rot;
+        m_teleporting = distantTeleport;
+        if (!distantTeleport) transform.SetPositionAndRotation(pos, rot);
         return true;
+    }
+
+    // The distant teleport: after a couple of seconds, once the area there is ready, the player is put at the target.
+    public void UpdateTeleport(float dt)
+    {
+        if (!m_teleporting) return;
+        m_teleportTimer += dt;
+        if (m_teleportTimer <= 2f || !ZNetScene.instance || !ZNetScene.instance.IsAreaReady(m_teleportTargetPos)) return;
+        transform.SetPositionAndRotation(m_teleportTargetPos, m_teleportTargetRot);
+        m_teleporting = false;
     }
 
     public Piece GetHoveringPiece() => m_hoveringPiece;

@@ -375,6 +375,8 @@ public class Tameable : MonoBehaviour
         foreach (Player candidate in Player.GetAllPlayers())
             if (candidate && candidate.GetZDOID() == characterID) player = candidate;
         m_follow = m_follow ? null : player;
+        // Whom it follows rides its ZDO, by the player's name.
+        if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_follow, m_follow ? player.GetPlayerName() : "");
         if (player && message) player.Message(MessageHud.MessageType.Center, m_follow ? "$hud_tamefollow" : "$hud_tamestay", 0, null);
     }
 
@@ -554,6 +556,15 @@ public class Sadle : MonoBehaviour, IDoodadController
 
     public Character GetCharacter() => m_character;
     public bool IsLocalUser() => m_user && m_user == Player.m_localPlayer;
+
+    // A player mounts: the saddle takes them as its rider and they steer it.
+    public bool Interact(Humanoid character, bool repeat, bool alt)
+    {
+        if (repeat || !(character is Player player) || m_user) return false;
+        m_user = player;
+        player.StartDoodadControl(this);
+        return true;
+    }
     public float GetStamina() => m_stamina;
     public float GetMaxStamina() => m_maxStamina;
     public void SetStamina(float stamina) => m_stamina = Mathf.Clamp(stamina, 0f, m_maxStamina);

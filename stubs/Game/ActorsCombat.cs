@@ -176,20 +176,34 @@ public class Attack
     public GameObject m_attackProjectile;
     public float m_projectileVel = 10f;
     public float m_projectileAccuracy = 10f;
+    public float m_attackStartNoise = 10f;
+    public bool m_consumeItem;
     public EffectList m_triggerEffect = new EffectList();
 
     internal Attack Clone() => (Attack)MemberwiseClone();
 
+    // The swing is heard around the attacker; a projectile attack shoots its ammunition, or the
+    // weapon itself when the attack throws it (it leaves the hand and flies, and lands where it hits).
     public void Update(float dt)
     {
         if (m_character == null || m_weapon == null) return;
+        m_character.AddNoise(m_attackStartNoise);
         if (m_attackType == AttackType.Projectile)
         {
-            if (!UseAmmo(out m_ammoItem) || !m_attackProjectile) return;
+            ItemDrop.ItemData flying;
+            if (m_consumeItem)
+            {
+                m_character.UnequipItem(m_weapon, false);
+                m_character.GetInventory().RemoveItem(m_weapon);
+                flying = m_weapon;
+            }
+            else if (UseAmmo(out m_ammoItem)) flying = m_ammoItem;
+            else return;
+            if (!m_attackProjectile) return;
             Transform origin = m_character.transform;
             GameObject shot = UnityEngine.Object.Instantiate(m_attackProjectile, origin.position + origin.forward + Vector3.up * m_attackHeight, origin.rotation);
             Projectile projectile = shot.GetComponent<Projectile>();
-            if (projectile) projectile.Setup(m_character, origin.forward * m_projectileVel, -1f, MakeHit(shot.transform.position), m_weapon, m_ammoItem);
+            if (projectile) projectile.Setup(m_character, origin.forward * m_projectileVel, -1f, MakeHit(shot.transform.position), m_weapon, flying);
             return;
         }
         if (m_attackType == AttackType.Area) DoAreaAttack();

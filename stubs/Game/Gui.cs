@@ -18,7 +18,26 @@ public class Hud : MonoBehaviour
     public TMP_Text m_gpCooldown;
     public Image[] m_foodIcons = Array.Empty<Image>();
 
-    public void Awake() => instance = this;
+    // The HUD as the game's prefab holds it: a root, and in it the guardian power's element with its icon, name and cooldown text.
+    public void Awake()
+    {
+        instance = this;
+        if (m_rootObject) return;
+        m_rootObject = new GameObject("hudroot", typeof(RectTransform));
+        m_rootObject.transform.SetParent(transform, false);
+        m_gpRoot = (RectTransform)new GameObject("GuardianPower", typeof(RectTransform)).transform;
+        m_gpRoot.SetParent(m_rootObject.transform, false);
+        m_gpIcon = Part<Image>("Icon");
+        m_gpName = Part<TextMeshProUGUI>("Name");
+        m_gpCooldown = Part<TextMeshProUGUI>("TimeText");
+    }
+
+    private T Part<T>(string name) where T : Component
+    {
+        var part = new GameObject(name, typeof(RectTransform), typeof(T));
+        part.transform.SetParent(m_gpRoot, false);
+        return part.GetComponent<T>();
+    }
 
     public void OnDestroy()
     {
@@ -277,9 +296,11 @@ public class InventoryGui : MonoBehaviour
         if (m_container) m_container.gameObject.SetActive(container);
     }
 
+    // Closing the screen lets go of the container shown, so others may use it again.
     public void Hide()
     {
         m_visible = false;
+        if (m_currentContainer) m_currentContainer.SetInUse(false);
         m_currentContainer = null;
         if (m_container) m_container.gameObject.SetActive(false);
     }
@@ -298,13 +319,33 @@ public class InventoryGui : MonoBehaviour
     }
 
     // Crafts the chosen recipe: an upgrade raises the item's quality, otherwise the item is added,
-    // and a lucky roll against m_craftBonusChance adds one more.
+    // and a lucky roll against m_craftBonusChance adds one more. At an upgrading station an
+    // upgrade fails when its material's upgrade chance is below the player's roll; the item then
+    // breaks when the material's break chance reaches the rest of the roll, and otherwise comes
+    // back a level lower.
     public void DoCrafting(Player player)
     {
         if (!m_craftRecipe || !m_craftRecipe.m_item || !player) return;
         if (m_craftUpgradeItem != null)
         {
-            m_craftUpgradeItem.m_quality++;
+            CraftingStation station = player.GetCurrentCraftingStation();
+            Piece.Requirement material = station && station.m_upgrader
+                ? Array.Find(m_craftRecipe.m_resources, requirement => requirement.m_upgraderResource && requirement.m_resItem)
+                : null;
+            ItemDrop.ItemData.SharedData shared = material?.m_resItem.m_itemData.m_shared;
+            float roll = shared != null ? player.GetItemUpgradeChance() : 0f;
+            if (shared == null || shared.m_upgradeChance >= roll)
+            {
+                m_craftUpgradeItem.m_quality++;
+                return;
+            }
+            ItemDrop.ItemData item = m_craftUpgradeItem;
+            m_craftUpgradeItem = null;
+            player.UnequipItem(item);
+            player.GetInventory().RemoveItem(item);
+            if (shared.m_breakChance >= 1f - roll) return;
+            player.GetInventory().AddItem(m_craftRecipe.m_item.gameObject.name, 1, Mathf.Max(1, item.m_quality - 1), item.m_variant,
+                item.m_crafterID, item.m_crafterName, item.m_gridPos, false, false, false);
             return;
         }
         int amount = UnityEngine.Random.value < m_craftBonusChance ? 2 : 1;
@@ -437,7 +478,18 @@ public class EnemyHud : MonoBehaviour
     public Vector3 m_refPoint;
     public readonly Dictionary<Character, HudData> m_huds = new();
 
-    public void Awake() => instance = this;
+    // The name plate as the game's prefab holds it: the name, the star rows and the alerted and aware markers.
+    public void Awake()
+    {
+        instance = this;
+        if (m_baseHud) return;
+        m_baseHud = new GameObject("BaseHud", typeof(RectTransform));
+        m_baseHud.transform.SetParent(transform, false);
+        m_baseHud.SetActive(false);
+        new GameObject("Name", typeof(RectTransform), typeof(TextMeshProUGUI)).transform.SetParent(m_baseHud.transform, false);
+        foreach (string part in new[] { "level_2", "level_3", "Alerted", "Aware" })
+            new GameObject(part, typeof(RectTransform)).transform.SetParent(m_baseHud.transform, false);
+    }
 
     public void OnDestroy()
     {
@@ -450,6 +502,8 @@ public class EnemyHud : MonoBehaviour
         if (player) UpdateHuds(player, null, Time.deltaTime);
     }
 
+    private static RectTransform Part(GameObject gui, string name) => gui.transform.Find(name) as RectTransform;
+
     // Keeps one hud per creature shown near the player, and drops the others.
     public void UpdateHuds(Player player, Sadle sadle, float dt)
     {
@@ -459,7 +513,11 @@ public class EnemyHud : MonoBehaviour
             if (!c || c == player || m_huds.ContainsKey(c) || !TestShow(c, false)) continue;
             var gui = m_baseHud ? Object.Instantiate(m_baseHud, transform) : new GameObject("hud");
             gui.SetActive(true);
-            m_huds[c] = new HudData { m_character = c, m_gui = gui };
+            m_huds[c] = new HudData
+            {
+                m_character = c, m_gui = gui, m_level2 = Part(gui, "level_2"), m_level3 = Part(gui, "level_3"),
+                m_alerted = Part(gui, "Alerted"), m_aware = Part(gui, "Aware"), m_name = Part(gui, "Name")?.GetComponent<TMP_Text>(),
+            };
         }
         foreach (Character c in new List<Character>(m_huds.Keys))
         {
@@ -491,12 +549,84 @@ namespace Valheim.SettingsGui
 
     public class KeyboardMouseSettings : MonoBehaviour
     {
+        // The game's own rows on its keyboard settings screen, one per rebindable key.
+        private static readonly string[] GameKeys =
+        {
+            "Forward", "Backward", "Left", "Right", "Jump", "Crouch", "Run", "Use", "Hide", "Sit",
+            "Inventory", "Map", "Chat", "Console",
+        };
+
         public List<KeySetting> m_keys = new();
+        // Rows in the left column; the rest wrap into the right one.
         public int m_keyRows = 10;
 
+        // The row whose button was clicked: the next key pressed is bound to it.
+        private string m_waitingFor;
+
+        // The screen as the game builds it: a grid that fills its left column top to bottom, then the
+        // right one. A left-column row has its label left of its key's button, a right-column row
+        // the other way round.
+        public void Awake()
+        {
+            if (m_keys.Count > 0) return;
+            var column = new GameObject("Keys").AddComponent<RectTransform>();
+            column.SetParent(transform, false);
+            var grid = column.gameObject.AddComponent<GridLayoutGroup>();
+            grid.startAxis = GridLayoutGroup.Axis.Vertical;
+            grid.cellSize = new Vector2(400f, 40f);
+            grid.spacing = new Vector2(0f, 5f);
+            column.sizeDelta = new Vector2(800f, m_keyRows * 45f - 5f);
+            for (int i = 0; i < GameKeys.Length; i++)
+            {
+                float side = i < m_keyRows ? 1f : -1f;
+                var row = new GameObject(GameKeys[i]).AddComponent<RectTransform>();
+                row.SetParent(column, false);
+                var label = new GameObject("Label").AddComponent<RectTransform>();
+                label.SetParent(row, false);
+                label.localPosition = new Vector3(-100f * side, 0f, 0f);
+                label.gameObject.AddComponent<TextMeshProUGUI>().text = GameKeys[i];
+                var button = new GameObject("Button").AddComponent<RectTransform>();
+                button.SetParent(row, false);
+                button.localPosition = new Vector3(120f * side, 0f, 0f);
+                button.gameObject.AddComponent<Button>();
+                var keyText = new GameObject("Text").AddComponent<RectTransform>();
+                keyText.SetParent(button, false);
+                keyText.gameObject.AddComponent<TextMeshProUGUI>();
+                m_keys.Add(new KeySetting { m_keyName = GameKeys[i], m_keyTransform = row, m_blockedButtons = new[] { KeyCode.Escape } });
+            }
+        }
+
+        // The screen opens: each row's button starts a rebinding of its key.
         public void Initialize()
         {
+            foreach (KeySetting key in m_keys)
+            {
+                Button button = key.m_keyTransform ? key.m_keyTransform.GetComponentInChildren<Button>() : null;
+                if (!button) continue;
+                string name = key.m_keyName;
+                button.onClick.RemoveAllListeners();
+                button.onClick.AddListener(() => OpenBindDialog(name));
+            }
             UpdateBindings();
+        }
+
+        public void OpenBindDialog(string keyName) => m_waitingFor = keyName;
+
+        // While a rebinding waits, the first keyboard or mouse key pressed that the row doesn't block becomes its binding.
+        public void Update()
+        {
+            if (m_waitingFor == null) return;
+            KeySetting row = m_keys.Find(key => key.m_keyName == m_waitingFor);
+            foreach (KeyCode key in Enum.GetValues(typeof(KeyCode)))
+            {
+                if (key == KeyCode.None || key >= KeyCode.JoystickButton0 || !Input.GetKeyDown(key)) continue;
+                if (row?.m_blockedButtons != null && Array.IndexOf(row.m_blockedButtons, key) >= 0) continue;
+                if (ZInput.instance != null && ZInput.instance.m_buttons.TryGetValue(m_waitingFor, out ZInput.ButtonDef button))
+                    button.Rebind(ZInput.KeyCodeToPath(key));
+                m_waitingFor = null;
+                UpdateBindings();
+                return;
+            }
         }
 
         // Shows each key row's binding on its button.

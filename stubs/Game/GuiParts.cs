@@ -104,6 +104,12 @@ public class GameCamera : MonoBehaviour
         if (instance == this) instance = null;
     }
 
+    // The camera follows the local player.
+    private void LateUpdate()
+    {
+        if (Player.m_localPlayer) transform.position = Player.m_localPlayer.transform.position;
+    }
+
     // A shake felt within range of the camera, weaker with distance.
     public void AddShake(Vector3 point, float range, float strength, bool continous)
     {

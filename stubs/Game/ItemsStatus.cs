@@ -8,6 +8,8 @@ public class SEMan
     public static readonly int s_statusEffectResting = "Resting".GetStableHashCode();
     public static readonly int s_statusEffectCampFire = "CampFire".GetStableHashCode();
     public static readonly int s_statusEffectBurning = "Burning".GetStableHashCode();
+    public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
+    public static readonly int s_statusEffectCold = "Cold".GetStableHashCode();
 
     public Character m_character;
 

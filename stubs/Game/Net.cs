@@ -264,7 +264,8 @@ public class ZDOMan
 {
     public static ZDOMan instance;
 
-    private static long s_sessionID;
+    // Each world's object manager has its own session id (a client's differs from its server's).
+    private readonly long m_sessionID;
 
     public readonly Dictionary<ZDOID, ZDO> m_objectsByID = new();
     public readonly List<ZDO> m_tempNearObjects = new();
@@ -274,16 +275,16 @@ public class ZDOMan
     public ZDOMan()
     {
         instance = this;
-        s_sessionID = new System.Random().NextInt64(1L, long.MaxValue);
+        m_sessionID = new System.Random().NextInt64(1L, long.MaxValue);
     }
 
-    public static long GetSessionID() => s_sessionID;
+    public static long GetSessionID() => instance != null ? instance.m_sessionID : 0L;
 
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
-        var id = new ZDOID(s_sessionID, m_nextUid++);
+        var id = new ZDOID(m_sessionID, m_nextUid++);
         var zdo = new ZDO(id, position);
-        zdo.SetOwner(s_sessionID);
+        zdo.SetOwner(m_sessionID);
         zdo.SetPrefab(prefabHash);
         m_objectsByID[id] = zdo;
         return zdo;
@@ -316,7 +317,8 @@ public class ZDOMan
     }
 
     // Fills m_tempNearObjects with the objects in the active area around refPosition, gives the
-    // unowned (or orphaned) ones among them to uid, and frees the ones uid owns outside that area.
+    // unowned (or orphaned) persistent ones among them to uid, and frees the persistent ones uid
+    // owns outside that area; the others (a player's character) stay with whoever made them.
     public void ReleaseNearbyZDOS(Vector3 refPosition, long uid)
     {
         Vector2s zone = ZoneSystem.GetZone(refPosition);
@@ -325,6 +327,7 @@ public class ZDOMan
         {
             bool near = ZNetScene.InActiveArea(zdo.GetPosition(), zone);
             if (near) m_tempNearObjects.Add(zdo);
+            if (!zdo.Persistent) continue;
             long owner = zdo.GetOwner();
             if (near && (owner == 0L || !IsConnected(owner)))
                 zdo.SetOwner(uid);
@@ -334,7 +337,7 @@ public class ZDOMan
     }
 
     private static bool IsConnected(long uid) =>
-        uid == s_sessionID || (ZNet.instance && ZNet.instance.GetPeer(uid) != null);
+        uid == GetSessionID() || (ZNet.instance && ZNet.instance.GetPeer(uid) != null);
 }
 
 public static class CheatUtils

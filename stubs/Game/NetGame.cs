@@ -157,7 +157,18 @@ public class FejdStartup : MonoBehaviour
     public GameObject m_connectionFailedPanel;
     public TMP_Text m_connectionFailedError;
 
-    public void Awake() => instance = this;
+    // The main menu as the game builds it; its failed-connection panel stays closed until a connection fails.
+    public void Awake()
+    {
+        instance = this;
+        if (m_connectionFailedPanel) return;
+        m_connectionFailedPanel = new GameObject("ConnectionFailed");
+        m_connectionFailedPanel.transform.SetParent(transform);
+        m_connectionFailedPanel.SetActive(false);
+        var error = new GameObject("Error");
+        error.transform.SetParent(m_connectionFailedPanel.transform);
+        m_connectionFailedError = error.AddComponent<TextMeshProUGUI>();
+    }
 
     public void OnDestroy()
     {

@@ -235,22 +235,22 @@ public class Incinerator : MonoBehaviour
         return true;
     }
 
-    // Answers 0 when burning starts, 1 when there is nothing to burn, 2 when the container is in use.
+    // Answers 0 when the container is in use and 3 when it is empty; otherwise the burn starts and
+    // answers when it is done.
     private void RPC_RequestIncinerate(long uid)
     {
         if (!m_nview.IsOwner()) return;
         if (m_container.IsInUse())
         {
-            m_nview.InvokeRPC(uid, "RPC_IncinerateRespons", 2);
+            m_nview.InvokeRPC(uid, "RPC_IncinerateRespons", 0);
             return;
         }
         if (m_container.GetInventory().NrOfItems() == 0)
         {
-            m_nview.InvokeRPC(uid, "RPC_IncinerateRespons", 1);
+            m_nview.InvokeRPC(uid, "RPC_IncinerateRespons", 3);
             return;
         }
         StartCoroutine(Incinerate(uid));
-        m_nview.InvokeRPC(uid, "RPC_IncinerateRespons", 0);
     }
 
     public void RPC_IncinerateRespons(long sender, int r)
@@ -258,15 +258,17 @@ public class Incinerator : MonoBehaviour
         if (!Player.m_localPlayer) return;
         string message = r switch
         {
-            0 => "$piece_incinerator_conversion",
-            1 => "$piece_incinerator_empty",
+            1 => "$piece_incinerator_success",
+            2 => "$piece_incinerator_conversion",
+            3 => "$piece_incinerator_empty",
             _ => "$msg_inuse"
         };
         Player.m_localPlayer.Message(MessageHud.MessageType.Center, message);
     }
 
     // First step waits a frame; the second burns the container: each conversion takes what it
-    // needs and gives its result, and whatever is left burns to the default result.
+    // needs and gives its result, and whatever is left burns to the default result. The puller is
+    // then answered 2 when a conversion gave something, else 1.
     public IEnumerator Incinerate(long uid)
     {
         yield return null;
@@ -280,6 +282,7 @@ public class Incinerator : MonoBehaviour
         }
 
         List<(ItemDrop Item, int Amount)> results = new List<(ItemDrop, int)>();
+        bool converted = false;
         foreach (IncineratorConversion conversion in m_conversions)
         {
             if (!conversion.m_result || conversion.m_requirements.Count == 0) continue;
@@ -296,6 +299,7 @@ public class Incinerator : MonoBehaviour
                 counts[requirement.m_resItem.m_itemData.m_shared.m_name] -= times * Math.Max(1, requirement.m_amount);
             }
             results.Add((conversion.m_result, times * conversion.m_resultAmount));
+            converted = true;
         }
 
         int left = 0;
@@ -307,6 +311,7 @@ public class Incinerator : MonoBehaviour
         {
             if (amount > 0) inventory.AddItem(item.gameObject, amount);
         }
+        m_nview.InvokeRPC(uid, "RPC_IncinerateRespons", converted ? 2 : 1);
     }
 
     public string GetLeverHoverText() => "[<color=yellow><b>$KEY_Use</b></color>] $piece_pulllever";
@@ -491,6 +496,16 @@ public class Fermenter : MonoBehaviour
     }
 
     public string GetHoverText() => m_name + " ( $piece_fermenter_" + GetStatus().ToString().ToLowerInvariant() + " )";
+
+    // An empty fermenter takes one of the item from the user and starts fermenting it.
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        if (GetStatus() != Status.Empty || item?.m_dropPrefab == null || !ZNet.instance) return false;
+        user.GetInventory().RemoveItem(item, 1);
+        m_nview.GetZDO().Set("Content", item.m_dropPrefab.name);
+        m_nview.GetZDO().Set(ZDOVars.s_startTime, ZNet.instance.GetTime().Ticks);
+        return true;
+    }
 }
 
 public class CookingStation : MonoBehaviour
@@ -502,6 +517,7 @@ public class CookingStation : MonoBehaviour
         Burnt
     }
 
+    [Serializable]
     public class ItemConversion
     {
         public ItemDrop m_from;
@@ -614,6 +630,7 @@ public class Windmill : MonoBehaviour { }
 
 public class Smelter : MonoBehaviour
 {
+    [Serializable]
     public class ItemConversion
     {
         public ItemDrop m_from;
@@ -858,7 +875,8 @@ public class Pickable : MonoBehaviour
         if (drop)
         {
             ItemDrop.ItemData item = drop.m_itemData.Clone();
-            if (UnityEngine.Random.Range(0f, 100f) < m_maxLevelBonusChance) item.m_quality += 1;
+            item.m_dropPrefab = m_itemPrefab;
+            if (UnityEngine.Random.value < m_maxLevelBonusChance) item.m_quality += 1;
             ItemDrop.DropItem(item, m_amount, transform.position + Vector3.up * 0.5f, Quaternion.identity);
         }
         return true;
@@ -900,7 +918,8 @@ public class MineRock : MonoBehaviour
         ZDO zdo = m_nview.GetZDO();
         float health = zdo.GetFloat("Health" + hitAreaIndex, m_health);
         if (health <= 0f) return;
-        health -= hit.GetTotalDamage();
+        // A rock takes a pickaxe's damage besides the rest.
+        health -= hit.GetTotalDamage() + hit.m_damage.m_pickaxe;
         zdo.Set("Health" + hitAreaIndex, health);
         if (health > 0f) return;
         if (m_hitAreas[hitAreaIndex]) m_hitAreas[hitAreaIndex].gameObject.SetActive(false);
@@ -970,7 +989,8 @@ public class MineRock5 : MonoBehaviour
         LoadHealth();
         HitArea area = m_hitAreas[hitAreaIndex];
         if (area.m_health <= 0f) return;
-        area.m_health -= hit.GetTotalDamage();
+        // A rock takes a pickaxe's damage besides the rest.
+        area.m_health -= hit.GetTotalDamage() + hit.m_damage.m_pickaxe;
         m_nview.GetZDO().Set("health" + hitAreaIndex, area.m_health);
         if (area.m_health > 0f) return;
         if (area.m_collider) area.m_collider.gameObject.SetActive(false);
@@ -1401,7 +1421,8 @@ public class ShieldDomeImageEffect : MonoBehaviour
 
     public float m_drawDistance = 100f;
 
-    private readonly Dictionary<ShieldGenerator, ShieldData> m_shields = new Dictionary<ShieldGenerator, ShieldData>();
+    // The domes drawn, by the shield each belongs to.
+    public readonly Dictionary<ShieldGenerator, ShieldData> m_shields = new Dictionary<ShieldGenerator, ShieldData>();
 
     public void SetShieldData(ShieldGenerator shield, Vector3 position, float radius, float fuel, float lastHitTime)
     {

@@ -296,6 +296,7 @@ public class EnvMan : MonoBehaviour
     public static bool s_isWet;
     public static bool s_isCold;
     public static bool s_isFreezing;
+    public static bool s_canSleep;
 
     public List<EnvSetup> m_environments = new List<EnvSetup>();
     public List<BiomeEnvSetup> m_biomes = new List<BiomeEnvSetup>();
@@ -373,6 +374,7 @@ public class EnvMan : MonoBehaviour
         s_isWet = m_currentEnv != null && m_currentEnv.m_isWet;
         s_isFreezing = CalculateFreezing();
         s_isCold = CalculateCold();
+        s_canSleep = CalculateCanSleep();
     }
 
     // The biome's own pick for the period: a weighted draw seeded by the period, with the
@@ -932,14 +934,13 @@ public class SpawnArea : MonoBehaviour
 
     private readonly List<GameObject> m_spawned = new List<GameObject>();
 
+    // The spawner checks every two seconds.
+    private const float UpdateInterval = 2f;
+
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-    }
-
-    private void Update()
-    {
-        UpdateSpawn();
+        InvokeRepeating(nameof(UpdateSpawn), UpdateInterval, UpdateInterval);
     }
 
     // The owner counts time while a player is near and spawns one creature per interval.
@@ -947,7 +948,7 @@ public class SpawnArea : MonoBehaviour
     {
         if (!m_nview || !m_nview.IsValid() || !m_nview.IsOwner()) return;
         if (!Player.IsPlayerInRange(transform.position, m_triggerDistance)) return;
-        m_spawnTimer += Time.deltaTime;
+        m_spawnTimer += UpdateInterval;
         if (m_spawnTimer < m_spawnIntervalSec) return;
         m_spawnTimer = 0f;
         SpawnOne();

@@ -30,12 +30,15 @@ namespace ServerSync
             configSyncs.Add(this);
         }
 
-        // Locked: a client that is not an admin can't change the synced settings.
+        // Locked: a client that is not an admin can't change the synced settings. An admin's
+        // client is exempt from the lock.
         public bool IsLocked
         {
-            get => forceLocked ?? (lockingEntry != null && Convert.ToInt32(lockingEntry.BaseConfig.BoxedValue) != 0);
+            get => (forceLocked ?? (lockingEntry != null && Convert.ToInt32(lockingEntry.BaseConfig.BoxedValue) != 0)) && !LockExempt;
             set => forceLocked = value;
         }
+
+        private bool LockExempt => !IsSourceOfTruth && ZNet.instance && ZNet.instance.LocalPlayerIsAdminOrHost();
 
         // True on the server, and on a client until the server's values arrive.
         public bool IsSourceOfTruth { get; private set; } = true;
@@ -145,8 +148,7 @@ namespace ServerSync
                 return;
             }
 
-            bool admin = ZNet.instance && ZNet.instance.LocalPlayerIsAdminOrHost();
-            if (IsLocked && !admin)
+            if (IsLocked)
             {
                 // Refused: the change is kept as the local value and the server's value stays in force.
                 entry.LocalBaseValue = entry.BaseConfig.BoxedValue;
@@ -199,6 +201,12 @@ namespace ServerSync
         private void Apply(ZPackage package, bool fromServer)
         {
             applying = true;
+            // The server's values hold for the session only: the client's own file keeps its values.
+            var files = new List<ConfigFile>();
+            foreach (OwnConfigEntryBase entry in allConfigs)
+                if (fromServer && entry.BaseConfig.ConfigFile.SaveOnConfigSet && !files.Contains(entry.BaseConfig.ConfigFile))
+                    files.Add(entry.BaseConfig.ConfigFile);
+            files.ForEach(f => f.SaveOnConfigSet = false);
             try
             {
                 int count = package.ReadInt();
@@ -230,6 +238,7 @@ namespace ServerSync
             finally
             {
                 applying = false;
+                files.ForEach(f => f.SaveOnConfigSet = true);
             }
         }
 

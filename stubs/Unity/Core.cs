@@ -496,6 +496,8 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(componentType, true);
             c.m_gameObject = this;
             Components.Add(c);
+            // A particle system always comes with its renderer, as the engine adds it.
+            if (c is ParticleSystem && GetComponent<ParticleSystemRenderer>() == null) AddComponent(typeof(ParticleSystemRenderer));
             if (c is MonoBehaviour mb && activeInHierarchy) Lifecycle.Awake(mb);
             return c;
         }

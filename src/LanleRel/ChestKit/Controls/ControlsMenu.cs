@@ -227,8 +227,8 @@ internal static class ControlsMenu
     }
 
     /// <summary>
-    /// Rebinds the rows' buttons to their config defaults when the game's
-    /// bindings are reset, then refreshes the panel.
+    /// Rebinds the rows' buttons, and sets their entries, to their config
+    /// defaults when the game's bindings are reset, then refreshes the panel.
     /// </summary>
     private static void Reset(KeyboardMouseSettings settings)
     {
@@ -236,7 +236,11 @@ internal static class ControlsMenu
         if (input == null)
             return;
         foreach (Row row in Rows)
+        {
             Button(input, row.Name).Rebind(PathFor(((KeyboardShortcut)row.Entry().DefaultValue).MainKey));
+            // The default's modifiers come back too; Save keeps the ones the entry has.
+            row.Entry().Value = (KeyboardShortcut)row.Entry().DefaultValue;
+        }
         // This runs the UpdateBindings postfix again, which rearranges the rows and adds modifiers
         // to their labels.
         settings.UpdateBindings();
