@@ -8,11 +8,6 @@ namespace BepInEx.Configuration
 {
     public struct KeyboardShortcut : IEquatable<KeyboardShortcut>
     {
-        private static readonly KeyCode[] ModifierKeys =
-        {
-            KeyCode.LeftControl, KeyCode.RightControl, KeyCode.LeftAlt, KeyCode.RightAlt, KeyCode.LeftShift, KeyCode.RightShift,
-        };
-
         private readonly KeyCode[] _modifiers;
 
         public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers)
@@ -28,21 +23,6 @@ namespace BepInEx.Configuration
         public KeyCode MainKey { get; }
 
         public IEnumerable<KeyCode> Modifiers => _modifiers ?? Array.Empty<KeyCode>();
-
-        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
-
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
-
-        // Every modifier of the shortcut is held and no other modifier key is.
-        private bool ModifiersHeld()
-        {
-            KeyCode mainKey = MainKey;
-            IEnumerable<KeyCode> modifiers = Modifiers;
-            return modifiers.All(Input.GetKey)
-                && ModifierKeys.Where(k => k != mainKey && !modifiers.Contains(k)).All(k => !Input.GetKey(k));
-        }
 
         public string Serialize() => string.Join(" + ", new[] { MainKey }.Concat(Modifiers));
 

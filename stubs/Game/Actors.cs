@@ -372,7 +372,6 @@ public class Player : Humanoid
     public bool m_teleporting;
     public float m_autoPickupRange = 2f;
     public int m_autoPickupMask;
-    public bool m_checkGuardStone = true;
 
     protected Skills m_skills;
     private Skills OwnSkills => m_skills ? m_skills : m_skills = GetComponent<Skills>();
@@ -588,7 +587,6 @@ public class Player : Humanoid
 
     public bool IsMaterialKnown(string materialName) => m_knownMaterial.Contains(materialName);
     public bool HaveUniqueKey(string name) => m_uniques.Contains(name);
-    public void AddUniqueKey(string name) => m_uniques.Add(name);
 
     public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
     {
@@ -612,11 +610,9 @@ public class Player : Humanoid
     public bool InEmote() => m_emote.Length > 0;
 
     public bool InGhostMode() => m_ghostMode;
-    public void SetGhostMode(bool ghost) => m_ghostMode = ghost;
     public bool InDebugFlyMode() => m_debugFly;
     public bool IsDebugFlying() => m_debugFly;
     public bool InGodMode() => m_godMode;
-    public void SetGodMode(bool god) => m_godMode = god;
     public bool InCutscene() => false;
     public bool InDodge() => m_dodging;
     public bool IsDrawingBow() => m_attackDrawTime > 0f;
@@ -626,7 +622,6 @@ public class Player : Humanoid
     public int GetComfortLevel() => m_comfortLevel;
 
     public override bool IsAttached() => m_attached || m_sleeping;
-    public void AttachStart() => m_attached = true;
     public void AttachStop()
     {
         m_attached = false;
@@ -649,8 +644,6 @@ public class Player : Humanoid
         if (message) Message(MessageHud.MessageType.Center, "$msg_noteleport", 0, null);
         return false;
     }
-
-    public void SetCarriesNoTeleportItems(bool carries) => m_carriesNoTeleportItems = carries;
 
     // A short hop moves the player at once; a distant teleport holds them while the destination loads (UpdateTeleport).
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
@@ -675,7 +668,6 @@ public class Player : Humanoid
     }
 
     public Piece GetHoveringPiece() => m_hoveringPiece;
-    public void SetHoveringPiece(Piece piece) => m_hoveringPiece = piece;
 
     public bool TryPlacePiece(Piece piece)
     {

@@ -69,8 +69,6 @@ public class BaseAI : MonoBehaviour
         return true;
     }
 
-    public bool IsSourceOfTruth => m_nview && m_nview.IsValid() && m_nview.IsOwner();
-
     public bool IsAlerted() => m_alerted;
     public void Alert() => SetAlerted(true);
     public virtual void SetAlerted(bool alert) => m_alerted = alert;
@@ -347,7 +345,6 @@ public class Tameable : MonoBehaviour
     }
 
     public bool IsHungry() => Time.time - m_lastFedTime > m_fedDuration;
-    public void OnConsumedItem(ItemDrop item) => m_lastFedTime = Time.time;
 
     public string GetHoverText()
     {

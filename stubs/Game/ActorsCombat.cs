@@ -312,8 +312,6 @@ public class Projectile : MonoBehaviour
         m_spawnItem = ammo;
     }
 
-    public Vector3 GetVelocity() => m_vel;
-
     public void FixedUpdate()
     {
         if (m_didHit || !m_nview || !m_nview.IsValid() || !m_nview.IsOwner()) return;
@@ -363,7 +361,6 @@ public class SpawnAbility : MonoBehaviour
 {
     public GameObject[] m_spawnPrefab = Array.Empty<GameObject>();
     public float m_spawnRadius = 3f;
-    public int m_maxSpawned = 3;
     public Character m_owner;
 
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)

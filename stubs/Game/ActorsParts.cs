@@ -5,7 +5,6 @@ using UnityEngine;
 
 public class Ragdoll : MonoBehaviour
 {
-    public float m_ttl = 8f;
     public ZNetView m_nview;
 
     protected Vector3 m_velocity;
@@ -29,9 +28,6 @@ public class Ragdoll : MonoBehaviour
         m_level = level;
         if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_level, level);
     }
-
-    public int GetLevel() => m_level;
-    public Vector3 GetVelocity() => m_velocity;
 }
 
 public class VisEquipment : MonoBehaviour
@@ -55,7 +51,6 @@ public class VisEquipment : MonoBehaviour
     protected virtual void Update() => CustomUpdate();
 
     public void SetRightItem(string name) => m_rightItem = name ?? "";
-    public void SetLeftItem(string name) => m_leftItem = name ?? "";
 
     public void CustomUpdate()
     {

@@ -110,8 +110,6 @@ public class Chat : MonoBehaviour
 {
     public static Chat instance;
 
-    // Every line written to the chat, oldest first.
-    public readonly List<string> m_lines = new();
     public bool m_hasFocus;
 
     public void Awake() => instance = this;
@@ -122,8 +120,6 @@ public class Chat : MonoBehaviour
     }
 
     public bool HasFocus() => m_hasFocus;
-
-    public void AddString(string text) => m_lines.Add(text);
 }
 
 public class UITooltip : MonoBehaviour
@@ -169,8 +165,6 @@ public class InventoryGrid : MonoBehaviour
     public readonly List<InventoryElement> m_elements = new();
 
     private Inventory m_inventory;
-
-    public Inventory GetInventory() => m_inventory;
 
     // Lays out one element per slot of the inventory.
     public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem)

@@ -113,7 +113,6 @@ public class ZDO
     public bool Persistent { get; set; }
     public bool Distant { get; set; }
     public ObjectType Type { get; set; }
-    public uint DataRevision => m_dataRevision;
 
     public ZDO() { }
 
@@ -127,7 +126,6 @@ public class ZDO
     internal void Invalidate() => m_valid = false;
 
     public long GetOwner() => m_owner;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
     public void SetOwner(long uid)
     {
@@ -176,9 +174,6 @@ public class ZDO
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
     public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
 
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float v) ? v : defaultValue;
@@ -187,17 +182,8 @@ public class ZDO
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string v) ? v : defaultValue;
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vecs.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats.TryGetValue(hash, out Quaternion v) ? v : defaultValue;
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_byteArrays.TryGetValue(hash, out byte[] v) ? v : defaultValue;
     public ZDOID GetZDOID(int hash) =>
         m_longs.TryGetValue(hash, out long user) && m_longs.TryGetValue(hash + 1, out long id) ? new ZDOID(user, (uint)id) : ZDOID.None;
-
-    public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target)
-    {
-        if (target.IsNone()) m_connections.Remove(type);
-        else m_connections[type] = target;
-        IncreaseDataRevision();
-    }
 
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) =>
         m_connections.TryGetValue(type, out ZDOID id) ? id : ZDOID.None;

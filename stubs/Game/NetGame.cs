@@ -47,9 +47,6 @@ public static class SaveSystem
     private static SaveSystemSessionFlags s_flags;
 
     public static bool HasSessionFlag(SaveSystemSessionFlags flag) => (s_flags & flag) != 0;
-
-    public static void SetSessionFlag(SaveSystemSessionFlags flag, bool on) =>
-        s_flags = on ? s_flags | flag : s_flags & ~flag;
 }
 
 public class Game : MonoBehaviour
@@ -83,8 +80,6 @@ public class Game : MonoBehaviour
     public static bool IsPaused() => s_paused;
 
     public static void Pause() => s_paused = true;
-
-    public static void Unpause() => s_paused = false;
 
     // The number of players within range of pos, at least 1 and at most m_difficultyScaleMaxPlayers.
     public int GetPlayerDifficulty(Vector3 pos)
@@ -282,15 +277,6 @@ public class Localization
     private readonly Dictionary<string, string> m_translations = new();
 
     public string GetSelectedLanguage() => m_language;
-
-    public void SetLanguage(string language)
-    {
-        if (m_language == language) return;
-        m_language = language;
-        OnLanguageChange?.Invoke();
-    }
-
-    public void AddWord(string key, string value) => m_translations[key] = value;
 
     // Replaces each $token that has a translation; tokens without one are left as they are.
     public string Localize(string text)

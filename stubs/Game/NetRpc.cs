@@ -43,15 +43,6 @@ public class ZPackage
         return m_stream.ToArray();
     }
 
-    public string GetBase64() => Convert.ToBase64String(GetArray());
-
-    public int Size()
-    {
-        m_writer.Flush();
-        return (int)m_stream.Length;
-    }
-
-    public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) => m_stream.Position = pos;
 
     public void Write(int data) => m_writer.Write(data);
@@ -63,7 +54,6 @@ public class ZPackage
     public void Write(double data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
     public void Write(byte data) => m_writer.Write(data);
-    public void Write(char data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
 
     public void Write(byte[] array)
@@ -110,7 +100,6 @@ public class ZPackage
     public double ReadDouble() => m_reader.ReadDouble();
     public bool ReadBool() => m_reader.ReadBoolean();
     public byte ReadByte() => m_reader.ReadByte();
-    public char ReadChar() => m_reader.ReadChar();
     public string ReadString() => m_reader.ReadString();
 
     public byte[] ReadByteArray()
@@ -194,20 +183,11 @@ public class ZRpc
 
     public ISocket GetSocket() => m_socket;
 
-    public bool IsConnected() => m_socket.IsConnected();
-
     public void Register(string name, Action<ZRpc> f) =>
         m_functions[name.GetStableHashCode()] = (rpc, pkg) => f(rpc);
 
     public void Register<T>(string name, Action<ZRpc, T> f) =>
         m_functions[name.GetStableHashCode()] = (rpc, pkg) => f(rpc, Read<T>(pkg));
-
-    public void Register<T, U>(string name, Action<ZRpc, T, U> f) =>
-        m_functions[name.GetStableHashCode()] = (rpc, pkg) =>
-        {
-            T t = Read<T>(pkg);
-            f(rpc, t, Read<U>(pkg));
-        };
 
     public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f) =>
         m_functions[name.GetStableHashCode()] = (rpc, pkg) =>
@@ -216,8 +196,6 @@ public class ZRpc
             U u = Read<U>(pkg);
             f(rpc, t, u, Read<V>(pkg));
         };
-
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void Invoke(string method, params object[] parameters)
     {
@@ -396,9 +374,6 @@ public class ZRoutedRpc
         return 0L;
     }
 
-    public void Register(string name, Action<long> f) =>
-        m_functions[name.GetStableHashCode()] = (sender, pkg) => f(sender);
-
     public void Register<T>(string name, Action<long, T> f) =>
         m_functions[name.GetStableHashCode()] = (sender, pkg) => f(sender, ZRpc.Read<T>(pkg));
 
@@ -425,8 +400,6 @@ public class ZRoutedRpc
             V v = ZRpc.Read<V>(pkg);
             f(sender, t, u, v, ZRpc.Read<B>(pkg));
         };
-
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     // To the server.
     public void InvokeRoutedRPC(string methodName, params object[] parameters) =>

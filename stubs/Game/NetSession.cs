@@ -95,8 +95,6 @@ public class ZNet : MonoBehaviour
 
     public ZNetPeer GetPeer(ZRpc rpc) => m_peers.Find(peer => peer.m_rpc == rpc);
 
-    public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.Find(peer => peer.m_server);
-
     public List<ZDO> GetAllCharacterZDOS()
     {
         var result = new List<ZDO>();
@@ -208,7 +206,6 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
 
     public void ClaimOwnership()
     {
@@ -228,13 +225,6 @@ public class ZNetView : MonoBehaviour
     public void Register<T>(string name, Action<long, T> f) =>
         m_functions[name.GetStableHashCode()] = (sender, pkg) => f(sender, ZRpc.Read<T>(pkg));
 
-    public void Register<T, U>(string name, Action<long, T, U> f) =>
-        m_functions[name.GetStableHashCode()] = (sender, pkg) =>
-        {
-            T t = ZRpc.Read<T>(pkg);
-            f(sender, t, ZRpc.Read<U>(pkg));
-        };
-
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) =>
         m_functions[name.GetStableHashCode()] = (sender, pkg) =>
         {
@@ -242,8 +232,6 @@ public class ZNetView : MonoBehaviour
             U u = ZRpc.Read<U>(pkg);
             f(sender, t, u, ZRpc.Read<V>(pkg));
         };
-
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     // To the object's owner.
     public void InvokeRPC(string method, params object[] parameters)

@@ -210,7 +210,6 @@ public class Incinerator : MonoBehaviour
         public int m_resultAmount = 1;
     }
 
-    public Switch m_incinerateSwitch;
     public Container m_container;
     public ZNetView m_nview;
     public ItemDrop m_defaultResult;
@@ -531,7 +530,6 @@ public class CookingStation : MonoBehaviour
     public ItemDrop m_overCookedItem;
     public bool m_requireFire = true;
     public bool m_useFuel;
-    public ItemDrop m_fuelItem;
     public int m_maxFuel = 10;
     public float m_secPerFuel = 5000f;
     public ZNetView m_nview;
@@ -1330,7 +1328,6 @@ public class TombStone : MonoBehaviour
 
 public class TeleportWorld : MonoBehaviour
 {
-    public float m_activationRange = 5f;
     public EffectList m_connected = new EffectList();
     public ZNetView m_nview;
 
@@ -1533,7 +1530,6 @@ public class Fireplace : MonoBehaviour
     public float m_startFuel = 3f;
     public float m_secPerFuel = 3f;
     public bool m_canTurnOff;
-    public ItemDrop m_fuelItem;
     public EffectList m_fuelAddedEffects = new EffectList();
     public ZNetView m_nview;
 

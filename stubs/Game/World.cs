@@ -160,8 +160,6 @@ public class ZoneSystem : MonoBehaviour
 
     public void SetGlobalKey(string name) => m_globalKeys.Add(name);
 
-    public void SetGlobalKey(GlobalKeys key) => SetGlobalKey(key.ToString());
-
     public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name);
 
     public float GetGroundHeight(Vector3 p) => WorldGenerator.instance.GetHeight(p.x, p.z);
@@ -668,7 +666,6 @@ public class RandEventSystem : MonoBehaviour
         public Heightmap.Biome baseBiome;
         public HashSet<string> keys = new HashSet<string>();
         public HashSet<string> possibleEvents = new HashSet<string>();
-        public HashSet<string> knownItems = new HashSet<string>();
     }
 
     public static RandEventSystem instance;
@@ -776,7 +773,6 @@ public class SpawnSystem : MonoBehaviour
         public int m_maxSpawned = 1;
         public float m_spawnInterval = 60f;
         public float m_spawnChance = 100f;
-        public float m_spawnDistance = 10f;
         public float m_spawnRadiusMin;
         public float m_spawnRadiusMax;
         public int m_groupSizeMin = 1;
@@ -926,7 +922,6 @@ public class SpawnArea : MonoBehaviour
     public float m_triggerDistance = 256f;
     public float m_spawnRadius = 2f;
     public float m_nearRadius = 10f;
-    public float m_farRadius = 1000f;
     public int m_maxNear = 3;
     public int m_maxTotal = 20;
     public ZNetView m_nview;

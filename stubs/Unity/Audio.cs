@@ -38,14 +38,6 @@ namespace UnityEngine
             Array.Copy(data, 0, m_data, start, Math.Min(data.Length, m_data.Length - start));
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int start = offsetSamples * channels;
-            if (data is null || start < 0 || start > m_data.Length) return false;
-            Array.Copy(m_data, start, data, 0, Math.Min(data.Length, m_data.Length - start));
-            return true;
-        }
     }
 
     public sealed class AudioSource : Behaviour
@@ -58,12 +50,10 @@ namespace UnityEngine
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public bool mute { get; set; }
         public bool bypassReverbZones { get; set; }
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
-        public float dopplerLevel { get; set; } = 1f;
         public float spread { get; set; }
         public int priority { get; set; } = 128;
         public AudioRolloffMode rolloffMode { get; set; }
@@ -92,7 +82,6 @@ namespace UnityEngine
         public void Stop() => m_playStarted = -1f;
         public void Pause() => m_playStarted = -1f;
         public void PlayOneShot(AudioClip clip) => OneShots.Add(clip);
-        public void PlayOneShot(AudioClip clip, float volumeScale) => OneShots.Add(clip);
     }
 }
 

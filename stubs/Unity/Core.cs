@@ -90,7 +90,6 @@ namespace UnityEngine
         }
 
         public static void DestroyImmediate(Object obj) => DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyNow(obj);
 
         public static void DontDestroyOnLoad(Object target) { }
 
@@ -134,7 +133,6 @@ namespace UnityEngine
 
         // Cloning
 
-        public static Object Instantiate(Object original) => CloneAny(original, null, null, null);
         public static T Instantiate<T>(T original) where T : Object => (T)CloneAny(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneAny(original, parent, null, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
@@ -280,7 +278,6 @@ namespace UnityEngine
         public bool CompareTag(string tag) => m_gameObject.CompareTag(tag);
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>();
@@ -341,24 +338,8 @@ namespace UnityEngine
             m_coroutines.Remove(routine);
         }
 
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in m_coroutines.ToArray())
-                if (ReferenceEquals(c.m_routine, routine)) StopCoroutine(c);
-        }
-
-        public void StopAllCoroutines()
-        {
-            foreach (Coroutine c in m_coroutines) c.m_done = true;
-            m_coroutines.Clear();
-        }
-
-        public void Invoke(string methodName, float time) => FrameLoop.ScheduleInvoke(this, methodName, Time.time + time, -1f);
         public void InvokeRepeating(string methodName, float time, float repeatRate) =>
             FrameLoop.ScheduleInvoke(this, methodName, Time.time + time, repeatRate);
-        public void CancelInvoke() => FrameLoop.CancelInvoke(this, null);
-        public void CancelInvoke(string methodName) => FrameLoop.CancelInvoke(this, methodName);
-        public bool IsInvoking(string methodName) => FrameLoop.IsInvoking(this, methodName);
 
         internal void TickCoroutines()
         {
@@ -376,14 +357,6 @@ namespace UnityEngine
         public static T CreateInstance<T>() where T : ScriptableObject
         {
             T so = (T)Activator.CreateInstance(typeof(T), true);
-            Lifecycle.CallOn(so, "Awake");
-            Lifecycle.CallOn(so, "OnEnable");
-            return so;
-        }
-
-        public static ScriptableObject CreateInstance(Type type)
-        {
-            var so = (ScriptableObject)Activator.CreateInstance(type, true);
             Lifecycle.CallOn(so, "Awake");
             Lifecycle.CallOn(so, "OnEnable");
             return so;
@@ -421,11 +394,8 @@ namespace UnityEngine
         }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
-        public SceneManagement.Scene scene => default;
 
         public bool activeSelf => m_activeSelf;
 
@@ -507,13 +477,6 @@ namespace UnityEngine
             foreach (Component c in Components)
                 if (c is T t && !c.m_destroyed) return t;
             return default;
-        }
-
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in Components)
-                if (type.IsInstanceOfType(c) && !c.m_destroyed) return c;
-            return null;
         }
 
         public bool TryGetComponent<T>(out T component)
@@ -685,7 +648,6 @@ namespace UnityEngine
         }
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         public Vector3 localPosition
         {
@@ -719,25 +681,12 @@ namespace UnityEngine
 
         public Vector3 lossyScale => m_parent is null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
-
-        public Vector3 localEulerAngles
-        {
-            get => m_localRotation.eulerAngles;
-            set => m_localRotation = Quaternion.Euler(value);
-        }
-
         public Vector3 forward
         {
             get => rotation * Vector3.forward;
             set => rotation = Quaternion.LookRotation(value);
         }
 
-        public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
@@ -763,17 +712,6 @@ namespace UnityEngine
 
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
-        public void LookAt(Transform target) => LookAt(target.position);
-        public void LookAt(Vector3 worldPosition)
-        {
-            Vector3 d = worldPosition - position;
-            if (d.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(d);
-        }
-
-        public void Translate(Vector3 translation) => position += rotation * translation;
-        public void Rotate(Vector3 eulers) => localRotation = m_localRotation * Quaternion.Euler(eulers);
-        public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle));
 
         public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
@@ -860,15 +798,6 @@ namespace UnityEngine
             fourCornersArray[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0f));
             fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
         }
-
-        public void GetLocalCorners(Vector3[] fourCornersArray)
-        {
-            Rect r = rect;
-            fourCornersArray[0] = new Vector3(r.xMin, r.yMin, 0f);
-            fourCornersArray[1] = new Vector3(r.xMin, r.yMax, 0f);
-            fourCornersArray[2] = new Vector3(r.xMax, r.yMax, 0f);
-            fourCornersArray[3] = new Vector3(r.xMax, r.yMin, 0f);
-        }
     }
 
     // The lifecycle messages, found by name on the component's class (any visibility), as the engine does.
@@ -889,8 +818,6 @@ namespace UnityEngine
             s_cache[(type, method)] = found;
             return found;
         }
-
-        internal static bool Has(Object target, string method) => Find(target.GetType(), method) != null;
 
         internal static void CallOn(Object target, string method)
         {
@@ -1008,10 +935,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { m_seconds = seconds; }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -1028,32 +951,5 @@ namespace UnityEngine
         public WaitForSecondsRealtime(float time) { m_seconds = time; }
 
         public override bool keepWaiting => Time.unscaledTime < m_until;
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_predicate;
-
-        public WaitUntil(Func<bool> predicate) { m_predicate = predicate; }
-
-        public override bool keepWaiting => !m_predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_predicate;
-
-        public WaitWhile(Func<bool> predicate) { m_predicate = predicate; }
-
-        public override bool keepWaiting => m_predicate();
-    }
-}
-
-namespace UnityEngine.SceneManagement
-{
-    public struct Scene
-    {
-        public string name => "";
-        public bool IsValid() => false;
     }
 }

@@ -6,11 +6,9 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
     public abstract class UnityEventBase
     {
-        public abstract int GetPersistentEventCount();
     }
 
     public class UnityEvent : UnityEventBase
@@ -18,12 +16,7 @@ namespace UnityEngine.Events
         private readonly List<UnityAction> m_listeners = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => m_listeners.Add(call);
-        public void RemoveListener(UnityAction call) => m_listeners.Remove(call);
         public void RemoveAllListeners() => m_listeners.Clear();
-        public override int GetPersistentEventCount() => 0;
-
-        // Stand-in only: how many listeners were added in code.
-        public int ListenerCount => m_listeners.Count;
 
         public void Invoke()
         {
@@ -37,11 +30,6 @@ namespace UnityEngine.Events
 
         public void AddListener(UnityAction<T0> call) => m_listeners.Add(call);
         public void RemoveListener(UnityAction<T0> call) => m_listeners.Remove(call);
-        public void RemoveAllListeners() => m_listeners.Clear();
-        public override int GetPersistentEventCount() => 0;
-
-        // Stand-in only: how many listeners were added in code.
-        public int ListenerCount => m_listeners.Count;
 
         public void Invoke(T0 arg0)
         {
@@ -54,7 +42,6 @@ namespace UnityEngine.EventSystems
 {
     public abstract class UIBehaviour : MonoBehaviour
     {
-        public virtual bool IsActive() => isActiveAndEnabled;
     }
 
     public class EventSystem : UIBehaviour
@@ -78,8 +65,6 @@ namespace UnityEngine.EventSystems
         }
 
         public GameObject currentSelectedGameObject { get; private set; }
-
-        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
 
         protected virtual void OnEnable() => current = this;
         protected virtual void OnDisable() => s_systems.Remove(this);

@@ -5,20 +5,6 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public enum LineAlignment
-    {
-        View,
-        TransformZ,
-    }
-
-    public enum LineTextureMode
-    {
-        Stretch,
-        Tile,
-        DistributePerSegment,
-        RepeatPerSegment,
-    }
-
     public sealed class LineRenderer : Renderer
     {
         private Vector3[] m_positions = new Vector3[2];
@@ -31,20 +17,12 @@ namespace UnityEngine
 
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
-        public AnimationCurve widthCurve { get; set; }
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
-        public Gradient colorGradient { get; set; }
         public int numCornerVertices { get; set; }
-        public int numCapVertices { get; set; }
-        public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
 
         public void SetPosition(int index, Vector3 position) => m_positions[index] = position;
-        public Vector3 GetPosition(int index) => m_positions[index];
 
         public void SetPositions(Vector3[] positions)
         {
@@ -66,14 +44,7 @@ namespace UnityEngine
 
         public float speed { get; set; } = 1f;
 
-        public void SetBool(string name, bool value) => m_parameters[name] = value;
         public bool GetBool(string name) => m_parameters.TryGetValue(name, out object v) && v is bool b && b;
-        public void SetFloat(string name, float value) => m_parameters[name] = value;
-        public float GetFloat(string name) => m_parameters.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public void SetInteger(string name, int value) => m_parameters[name] = value;
-        public int GetInteger(string name) => m_parameters.TryGetValue(name, out object v) && v is int i ? i : 0;
-        public void SetTrigger(string name) => m_parameters[name] = true;
-        public void ResetTrigger(string name) => m_parameters.Remove(name);
     }
 
     public sealed class Texture3D : Texture
@@ -115,26 +86,6 @@ namespace UnityEngine
         private static string Hex(float c) => ((int)Mathf.Round(Mathf.Clamp01(c) * 255f)).ToString("X2");
 
         public static string ToHtmlStringRGB(Color color) => Hex(color.r) + Hex(color.g) + Hex(color.b);
-        public static string ToHtmlStringRGBA(Color color) => ToHtmlStringRGB(color) + Hex(color.a);
-
-        // "#RGB", "#RGBA", "#RRGGBB" or "#RRGGBBAA" (the '#' may be left out).
-        public static bool TryParseHtmlString(string htmlString, out Color color)
-        {
-            color = default;
-            if (string.IsNullOrEmpty(htmlString)) return false;
-            string s = htmlString.StartsWith("#") ? htmlString.Substring(1) : htmlString;
-            if (s.Length == 3 || s.Length == 4)
-            {
-                var wide = new System.Text.StringBuilder();
-                foreach (char ch in s) wide.Append(ch).Append(ch);
-                s = wide.ToString();
-            }
-            if (s.Length != 6 && s.Length != 8) return false;
-            if (!uint.TryParse(s, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint v)) return false;
-            if (s.Length == 6) v = (v << 8) | 0xFF;
-            color = new Color(((v >> 24) & 0xFF) / 255f, ((v >> 16) & 0xFF) / 255f, ((v >> 8) & 0xFF) / 255f, (v & 0xFF) / 255f);
-            return true;
-        }
     }
 }
 
@@ -176,8 +127,6 @@ namespace UnityEngine.Rendering
 
         // Stand-in only: the recorded commands, each as its name and arguments.
         public List<(string Command, object[] Args)> Commands { get; } = new List<(string, object[])>();
-
-        public int sizeInBytes => Commands.Count;
 
         public void Clear() => Commands.Clear();
         public void Release() => Commands.Clear();

@@ -104,14 +104,6 @@ namespace UnityEngine
             set => m_keys = (value ?? Array.Empty<Keyframe>()).OrderBy(k => k.time).ToArray();
         }
 
-        public int length => m_keys.Length;
-
-        public int AddKey(float time, float value)
-        {
-            keys = m_keys.Append(new Keyframe(time, value)).ToArray();
-            return Array.FindIndex(m_keys, k => k.time == time);
-        }
-
         // Piecewise-linear between keys; constant beyond the ends.
         public float Evaluate(float time)
         {
@@ -130,11 +122,6 @@ namespace UnityEngine
 
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
             new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
-            Linear(timeStart, valueStart, timeEnd, valueEnd);
-
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => Linear(timeStart, value, timeEnd, value);
     }
 
     public struct GradientColorKey
@@ -214,9 +201,6 @@ namespace UnityEngine
         public float velocityScale { get; set; }
         public float lengthScale { get; set; } = 2f;
         public Material trailMaterial { get; set; }
-        public Mesh mesh { get; set; }
-        public float minParticleSize { get; set; }
-        public float maxParticleSize { get; set; } = 0.5f;
     }
 
     public sealed class ParticleSystem : Component
@@ -260,8 +244,6 @@ namespace UnityEngine
             public AnimationCurve curve { get => curveMax; set => curveMax = value; }
             public AnimationCurve curveMin { get; set; }
             public AnimationCurve curveMax { get; set; }
-
-            public float Evaluate(float time) => Evaluate(time, 1f);
 
             public float Evaluate(float time, float lerpFactor) => mode switch
             {
@@ -309,8 +291,6 @@ namespace UnityEngine
             public Gradient gradient { get => gradientMax; set => gradientMax = value; }
             public Gradient gradientMin { get; set; }
             public Gradient gradientMax { get; set; }
-
-            public Color Evaluate(float time) => Evaluate(time, 1f);
 
             public Color Evaluate(float time, float lerpFactor) => mode switch
             {
@@ -399,9 +379,6 @@ namespace UnityEngine
             public ParticleSystemSimulationSpace velocitySpace;
 
             public bool textureSheetEnabled;
-            public bool trailsEnabled;
-            public bool lightsEnabled;
-            public bool collisionEnabled;
 
             public State Copy() => (State)MemberwiseClone();
         }
@@ -496,24 +473,6 @@ namespace UnityEngine
             public bool enabled { get => s.textureSheetEnabled; set => s.textureSheetEnabled = value; }
         }
 
-        public struct TrailModule
-        {
-            internal State s;
-            public bool enabled { get => s.trailsEnabled; set => s.trailsEnabled = value; }
-        }
-
-        public struct LightsModule
-        {
-            internal State s;
-            public bool enabled { get => s.lightsEnabled; set => s.lightsEnabled = value; }
-        }
-
-        public struct CollisionModule
-        {
-            internal State s;
-            public bool enabled { get => s.collisionEnabled; set => s.collisionEnabled = value; }
-        }
-
         private static MinMaxCurve ScaleCurve(MinMaxCurve curve, float value)
         {
             if (curve.mode == ParticleSystemCurveMode.Constant) curve.constantMax = value;
@@ -535,9 +494,6 @@ namespace UnityEngine
         public RotationOverLifetimeModule rotationOverLifetime => new RotationOverLifetimeModule { s = m_state };
         public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule { s = m_state };
         public TextureSheetAnimationModule textureSheetAnimation => new TextureSheetAnimationModule { s = m_state };
-        public TrailModule trails => new TrailModule { s = m_state };
-        public LightsModule lights => new LightsModule { s = m_state };
-        public CollisionModule collision => new CollisionModule { s = m_state };
 
         // A copied system gets its own module state and particles.
         internal void Detach()
@@ -546,9 +502,6 @@ namespace UnityEngine
             m_particles = new List<Particle>(m_particles);
         }
 
-        public bool isPlaying => m_playing;
-        public bool isEmitting => m_emitting;
-        public bool isStopped => !m_playing && m_particles.Count == 0;
         public int particleCount => m_particles.Count;
 
         public void Play() => Play(true);
@@ -557,9 +510,6 @@ namespace UnityEngine
         {
             foreach (ParticleSystem ps in Systems(withChildren)) { ps.m_playing = true; ps.m_emitting = true; }
         }
-
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {

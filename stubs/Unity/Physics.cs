@@ -12,28 +12,6 @@ namespace UnityEngine
         Collide,
     }
 
-    public enum ForceMode
-    {
-        Force = 0,
-        Impulse = 1,
-        VelocityChange = 2,
-        Acceleration = 5,
-    }
-
-    public enum RigidbodyConstraints
-    {
-        None = 0,
-        FreezePositionX = 2,
-        FreezePositionY = 4,
-        FreezePositionZ = 8,
-        FreezeRotationX = 16,
-        FreezeRotationY = 32,
-        FreezeRotationZ = 64,
-        FreezePosition = 14,
-        FreezeRotation = 112,
-        FreezeAll = 126,
-    }
-
     public struct Bounds
     {
         private Vector3 m_center;
@@ -66,14 +44,6 @@ namespace UnityEngine
         }
 
         public void Expand(float amount) => m_extents += new Vector3(amount, amount, amount) * 0.5f;
-        public void Expand(Vector3 amount) => m_extents += amount * 0.5f;
-
-        public bool Contains(Vector3 point)
-        {
-            Vector3 lo = min;
-            Vector3 hi = max;
-            return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
-        }
 
         public bool Intersects(Bounds other)
         {
@@ -117,8 +87,6 @@ namespace UnityEngine
             return true;
         }
 
-        public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
-
         public override string ToString() => $"Center: {m_center}, Extents: {m_extents}";
     }
 
@@ -144,15 +112,12 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public PhysicsMaterial sharedMaterial { get; set; }
         public PhysicsMaterial material { get; set; }
 
         public Rigidbody attachedRigidbody => gameObject?.GetComponentInParent<Rigidbody>();
@@ -176,9 +141,6 @@ namespace UnityEngine
             }
             return b;
         }
-
-        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
@@ -223,30 +185,19 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
 
         internal override Bounds LocalBounds() => sharedMesh?.bounds ?? new Bounds(Vector3.zero, Vector3.zero);
     }
 
     public class PhysicsMaterial : Object
     {
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
-        public float bounciness { get; set; }
     }
 
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
         public Vector3 linearVelocity { get => velocity; set => velocity = value; }
-        public Vector3 angularVelocity { get; set; }
-        public float mass { get; set; } = 1f;
-        public float drag { get; set; }
-        public float angularDrag { get; set; } = 0.05f;
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public bool detectCollisions { get; set; } = true;
-        public RigidbodyConstraints constraints { get; set; }
 
         public Vector3 position
         {
@@ -259,38 +210,14 @@ namespace UnityEngine
             get => transform.rotation;
             set => transform.rotation = value;
         }
-
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
-
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            if (isKinematic) return;
-            velocity += mode switch
-            {
-                ForceMode.Impulse => force / mass,
-                ForceMode.VelocityChange => force,
-                ForceMode.Acceleration => force * Time.fixedDeltaTime,
-                _ => force * (Time.fixedDeltaTime / mass),
-            };
-        }
-
-        public void AddTorque(Vector3 torque, ForceMode mode) { if (!isKinematic) angularVelocity += torque / mass; }
     }
 
     public class Joint : Component
     {
-        public Rigidbody connectedBody { get; set; }
-        public float breakForce { get; set; } = float.PositiveInfinity;
     }
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = ~(1 << 2);
-        public const int AllLayers = ~0;
-
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
         private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction triggers)
@@ -364,10 +291,6 @@ namespace UnityEngine
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) =>
             Cast(origin, direction, 0f, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal).ToArray();
 
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask,
-            QueryTriggerInteraction queryTriggerInteraction) =>
-            Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask) =>
             Fill(Cast(origin, direction, 0f, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal), results);
 
@@ -394,18 +317,6 @@ namespace UnityEngine
 
         public static bool CheckSphere(Vector3 position, float radius, int layerMask) =>
             Candidates(layerMask, QueryTriggerInteraction.UseGlobal).Any(c => c.bounds.SqrDistance(position) <= radius * radius);
-
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layermask,
-            QueryTriggerInteraction queryTriggerInteraction) =>
-            Overlapping(Box(center, halfExtents, orientation), layermask, queryTriggerInteraction).Count > 0;
-
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layermask, QueryTriggerInteraction queryTriggerInteraction)
-        {
-            var box = new Bounds(start, Vector3.zero);
-            box.Encapsulate(end);
-            box.Expand(radius * 2f);
-            return Overlapping(box, layermask, queryTriggerInteraction).Count > 0;
-        }
 
         // Axis-aligned box around an oriented box.
         private static Bounds Box(Vector3 center, Vector3 halfExtents, Quaternion orientation)

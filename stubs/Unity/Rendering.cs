@@ -20,10 +20,7 @@ namespace UnityEngine
             }
         }
 
-        public int vertexCount => m_vertices.Length;
         public int[] triangles { get; set; } = Array.Empty<int>();
-        public Vector2[] uv { get; set; } = Array.Empty<Vector2>();
-        public Vector3[] normals { get; set; } = Array.Empty<Vector3>();
         public Color[] colors { get; set; } = Array.Empty<Color>();
         public int subMeshCount { get; set; } = 1;
         public Bounds bounds { get; set; }
@@ -39,33 +36,11 @@ namespace UnityEngine
             foreach (Vector3 v in m_vertices) b.Encapsulate(v);
             bounds = b;
         }
-
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[m_vertices.Length];
-            int[] tris = triangles;
-            for (int i = 0; i + 2 < tris.Length; i += 3)
-            {
-                Vector3 a = m_vertices[tris[i]], b = m_vertices[tris[i + 1]], c = m_vertices[tris[i + 2]];
-                Vector3 face = Vector3.Cross(b - a, c - a);
-                n[tris[i]] += face;
-                n[tris[i + 1]] += face;
-                n[tris[i + 2]] += face;
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            normals = n;
-        }
     }
 
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-
-        public Mesh mesh
-        {
-            get => sharedMesh;
-            set => sharedMesh = value;
-        }
     }
 
     public class Renderer : Component
@@ -76,7 +51,6 @@ namespace UnityEngine
         public bool isVisible => enabled && gameObject.activeInHierarchy;
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
 
         public Material sharedMaterial
         {
@@ -146,8 +120,6 @@ namespace UnityEngine
             dest.Clear();
             if (m_block is not null) dest.CopyFrom(m_block);
         }
-
-        public bool HasPropertyBlock() => m_block is not null;
     }
 
     public class MeshRenderer : Renderer { }
@@ -202,39 +174,18 @@ namespace UnityEngine
         public Color GetColor(int nameID) => GetColor(Key(nameID));
 
         public void SetFloat(string name, float value) => m_values[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(Key(nameID), value);
         public float GetFloat(string name) => m_values.TryGetValue(name, out object v) && v is float f ? f : 0f;
         public float GetFloat(int nameID) => GetFloat(Key(nameID));
 
-        public void SetInt(string name, int value) => m_values[name] = (float)value;
-        public void SetInt(int nameID, int value) => SetInt(Key(nameID), value);
-        public int GetInt(string name) => (int)GetFloat(name);
-
-        public void SetVector(string name, Vector4 value) => m_values[name] = value;
-        public void SetVector(int nameID, Vector4 value) => SetVector(Key(nameID), value);
-        public Vector4 GetVector(string name) => m_values.TryGetValue(name, out object v) && v is Vector4 f ? f : default;
-        public Vector4 GetVector(int nameID) => GetVector(Key(nameID));
-
         public void SetTexture(string name, Texture value) => m_values[name] = value;
-        public void SetTexture(int nameID, Texture value) => SetTexture(Key(nameID), value);
         public Texture GetTexture(string name) => m_values.TryGetValue(name, out object v) ? v as Texture : null;
-        public Texture GetTexture(int nameID) => GetTexture(Key(nameID));
 
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
-
-        public void CopyPropertiesFromMaterial(Material mat)
-        {
-            foreach (KeyValuePair<string, object> kv in mat.m_values) m_values[kv.Key] = kv.Value;
-        }
     }
 
     public sealed class MaterialPropertyBlock
     {
         private readonly Dictionary<string, object> m_values = new Dictionary<string, object>();
-
-        public bool isEmpty => m_values.Count == 0;
 
         public void Clear() => m_values.Clear();
 
@@ -252,14 +203,8 @@ namespace UnityEngine
 
         public void SetColor(string name, Color value) => m_values[name] = value;
         public void SetColor(int nameID, Color value) => SetColor(Shader.IdToName(nameID), value);
-        public Color GetColor(string name) => m_values.TryGetValue(name, out object v) && v is Color c ? c : default;
-        public Color GetColor(int nameID) => GetColor(Shader.IdToName(nameID));
         public void SetFloat(string name, float value) => m_values[name] = value;
         public void SetFloat(int nameID, float value) => SetFloat(Shader.IdToName(nameID), value);
-        public float GetFloat(string name) => m_values.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public float GetFloat(int nameID) => GetFloat(Shader.IdToName(nameID));
-        public void SetVector(int nameID, Vector4 value) => m_values[Shader.IdToName(nameID)] = value;
-        public void SetTexture(int nameID, Texture value) => m_values[Shader.IdToName(nameID)] = value;
     }
 
     public sealed class Shader : Object
@@ -292,9 +237,7 @@ namespace UnityEngine
             return s;
         }
 
-        public static void SetGlobalVector(string name, Vector4 value) => s_globalVectors[name] = value;
         public static void SetGlobalVector(int nameID, Vector4 value) => s_globalVectors[IdToName(nameID)] = value;
-        public static Vector4 GetGlobalVector(string name) => s_globalVectors.TryGetValue(name, out Vector4 v) ? v : default;
     }
 
     public enum TextureFormat
@@ -344,22 +287,10 @@ namespace UnityEngine
 
         public TextureFormat format { get; }
 
-        public static Texture2D whiteTexture
-        {
-            get
-            {
-                var t = new Texture2D(4, 4) { name = "white" };
-                for (int i = 0; i < t.m_pixels.Length; i++) t.m_pixels[i] = Color.white;
-                return t;
-            }
-        }
-
-        public void SetPixel(int x, int y, Color color) => m_pixels[y * width + x] = color;
         public Color GetPixel(int x, int y) => m_pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] colors) => Array.Copy(colors, m_pixels, Math.Min(colors.Length, m_pixels.Length));
         public Color[] GetPixels() => (Color[])m_pixels.Clone();
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
         // Copies the active render texture's pixels in the given rectangle to (destX, destY).
@@ -437,17 +368,11 @@ namespace UnityEngine
 
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public bool IsCreated() => m_created;
         private bool m_created;
-        public bool Create() => m_created = true;
         public void Release() => m_created = false;
 
         public static RenderTexture active { get; set; }
 
-        public static RenderTexture GetTemporary(int width, int height) => new RenderTexture(width, height, 0);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => new RenderTexture(width, height, depthBuffer);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) =>
-            new RenderTexture(width, height, depthBuffer, format);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) =>
             new RenderTexture(width, height, depthBuffer, format);
         public static void ReleaseTemporary(RenderTexture temp) => Destroy(temp);
@@ -479,10 +404,6 @@ namespace UnityEngine
         public float yMax => y + height;
         public Vector2 min => new Vector2(xMin, yMin);
         public Vector2 max => new Vector2(xMax, yMax);
-
-        public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-        public bool Contains(Vector3 point) => Contains((Vector2)point);
-        public bool Overlaps(Rect other) => other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
     }
 
     public sealed class Sprite : Object
@@ -494,9 +415,6 @@ namespace UnityEngine
         public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
-        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
             new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
@@ -532,10 +450,7 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
-        public int cullingMask { get; set; } = -1;
     }
 
     public sealed class Camera : Behaviour
@@ -543,7 +458,6 @@ namespace UnityEngine
         public delegate void CameraCallback(Camera cam);
 
         public static CameraCallback onPreRender;
-        public static CameraCallback onPostRender;
 
         // The first enabled camera tagged "MainCamera".
         public static Camera main
@@ -559,8 +473,6 @@ namespace UnityEngine
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public int cullingMask { get; set; } = -1;
-        public float depth { get; set; }
         public RenderTexture targetTexture { get; set; }
         private readonly Dictionary<Rendering.CameraEvent, List<Rendering.CommandBuffer>> m_buffers =
             new Dictionary<Rendering.CameraEvent, List<Rendering.CommandBuffer>>();
@@ -575,9 +487,6 @@ namespace UnityEngine
         {
             if (m_buffers.TryGetValue(evt, out List<Rendering.CommandBuffer> list)) list.Remove(buffer);
         }
-
-        public Rendering.CommandBuffer[] GetCommandBuffers(Rendering.CameraEvent evt) =>
-            m_buffers.TryGetValue(evt, out List<Rendering.CommandBuffer> list) ? list.ToArray() : Array.Empty<Rendering.CommandBuffer>();
 
         public float aspect => pixelHeight == 0 ? 1f : (float)pixelWidth / pixelHeight;
 
@@ -599,8 +508,6 @@ namespace UnityEngine
     {
         // Copies the source's pixels to the destination (the material's shader is not run).
         public static void Blit(Texture source, RenderTexture dest) => dest?.CopyFrom(source);
-        public static void Blit(Texture source, RenderTexture dest, Material mat) => dest?.CopyFrom(source);
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => dest?.CopyFrom(source);
     }
 }
 
@@ -612,21 +519,6 @@ namespace UnityEngine.Rendering
         On,
         TwoSided,
         ShadowsOnly,
-    }
-
-    public enum BlendMode
-    {
-        Zero = 0,
-        One = 1,
-        DstColor = 2,
-        SrcColor = 3,
-        OneMinusDstColor = 4,
-        SrcAlpha = 5,
-        OneMinusSrcColor = 6,
-        DstAlpha = 7,
-        OneMinusDstAlpha = 8,
-        SrcAlphaSaturate = 9,
-        OneMinusSrcAlpha = 10,
     }
 
     [Flags]

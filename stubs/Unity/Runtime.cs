@@ -145,12 +145,6 @@ namespace UnityEngine
         internal static void ScheduleInvoke(MonoBehaviour target, string method, float at, float repeat) =>
             s_invokes.Add(new PendingInvoke { Target = target, Method = method, At = at, Repeat = repeat });
 
-        internal static void CancelInvoke(MonoBehaviour target, string method) =>
-            s_invokes.RemoveAll(p => ReferenceEquals(p.Target, target) && (method is null || p.Method == method));
-
-        internal static bool IsInvoking(MonoBehaviour target, string method) =>
-            s_invokes.Any(p => ReferenceEquals(p.Target, target) && p.Method == method);
-
         private static void RunInvokes()
         {
             foreach (PendingInvoke p in s_invokes.ToArray())
@@ -178,20 +172,12 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
 
         // Stand-in only: a test or the host presses or releases a key; it shows as down/up during the next frame.
         public static void SetKey(KeyCode key, bool pressed)
         {
             if (pressed) { s_pendingUp.Remove(key); s_pendingDown.Add(key); }
             else { s_pendingDown.Remove(key); s_pendingUp.Add(key); }
-        }
-
-        // Stand-in only: releases every key at once.
-        public static void ReleaseAll()
-        {
-            s_pendingDown.Clear();
-            foreach (KeyCode k in s_held) s_pendingUp.Add(k);
         }
 
         internal static void BeginFrame()
@@ -209,9 +195,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => System.Console.WriteLine(message);
-        public static void LogWarning(object message) => System.Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => System.Console.Error.WriteLine("Error: " + message);
         public static void LogException(Exception exception) => System.Console.Error.WriteLine("Exception: " + exception);
     }
 

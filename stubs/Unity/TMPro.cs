@@ -164,13 +164,10 @@ namespace TMPro
     public struct TMP_LinkInfo
     {
         internal string m_id;
-        public int linkIdFirstCharacterIndex;
-        public int linkIdLength;
         public int linkTextfirstCharacterIndex;
         public int linkTextLength;
 
         public string GetLinkID() => m_id;
-        public string GetLinkText() => null;
     }
 
     public class TMP_TextInfo
@@ -251,8 +248,6 @@ namespace TMPro
     }
 
     public class TextMeshProUGUI : TMP_Text { }
-
-    public class TextMeshPro : TMP_Text { }
 
     public class TMP_InputField : Selectable
     {

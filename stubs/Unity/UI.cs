@@ -19,12 +19,6 @@ namespace UnityEngine
         LowerRight,
     }
 
-    public sealed class Canvas : Behaviour
-    {
-        public int sortingOrder { get; set; }
-
-    }
-
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
@@ -48,7 +42,6 @@ namespace UnityEngine
         public int right { get; set; }
         public int top { get; set; }
         public int bottom { get; set; }
-        public int horizontal => left + right;
         public int vertical => top + bottom;
     }
 
@@ -62,7 +55,6 @@ namespace UnityEngine.UI
         public virtual bool raycastTarget { get; set; } = true;
         public virtual Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
-        public Canvas canvas => GetComponentInParent<Canvas>();
 
 
     }
@@ -81,19 +73,9 @@ namespace UnityEngine.UI
             Filled,
         }
 
-        private float m_fillAmount = 1f;
-
         public Sprite sprite { get; set; }
-        public Sprite overrideSprite { get => m_override ?? sprite; set => m_override = value; }
-        private Sprite m_override;
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
-
-        public float fillAmount
-        {
-            get => m_fillAmount;
-            set => m_fillAmount = Mathf.Clamp01(value);
-        }
 
     }
 
@@ -117,17 +99,6 @@ namespace UnityEngine.UI
 
         public Transition transition { get; set; } = Transition.ColorTint;
         public Graphic targetGraphic { get; set; }
-
-        public virtual bool IsInteractable()
-        {
-            if (!m_interactable) return false;
-            for (Transform t = transform; t is not null; t = t.parent)
-            {
-                CanvasGroup g = t.GetComponent<CanvasGroup>();
-                if (g is not null && !g.interactable) return false;
-            }
-            return true;
-        }
     }
 
     public class Button : Selectable
@@ -154,7 +125,6 @@ namespace UnityEngine.UI
 
         public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
         public Direction direction { get; set; }
-        public RectTransform handleRect { get; set; }
         public int numberOfSteps { get; set; }
 
         public float size
@@ -325,7 +295,6 @@ namespace UnityEngine.UI
 
     public class RectMask2D : UIBehaviour
     {
-        public Vector4 padding { get; set; }
     }
 
 }
