@@ -12,6 +12,9 @@ namespace TempestRite.Host
     public sealed class GameHost
     {
         public const float FrameSeconds = 1f / 60f;
+        // The id and name of the hosting player's profile.
+        public const long PlayerID = 1L;
+        public const string PlayerName = "Host";
 
         private readonly List<GameObject> _world = new List<GameObject>();
         private GameObject _pluginObject;
@@ -70,6 +73,19 @@ namespace TempestRite.Host
             var cold = ScriptableObject.CreateInstance<SE_Stats>();
             cold.name = "Cold";
             Add<ObjectDB>("_ObjectDB").m_StatusEffects.AddRange(new StatusEffect[] { rested, wet, cold });
+            // The incinerator, the piece the plug-in's rites are performed at: its hatch holds what is
+            // burnt, and what it can't turn into anything else burns to coal.
+            var coal = Prefab("Coal", typeof(ZNetView), typeof(ItemDrop));
+            coal.GetComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_coal";
+            coal.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = 50;
+            ObjectDB.instance.m_items.Add(coal);
+            var incinerator = Prefab("incinerator", typeof(ZNetView), typeof(Piece), typeof(WearNTear), typeof(Incinerator), typeof(Container));
+            incinerator.GetComponent<Piece>().m_name = "$piece_incinerator";
+            Container hatch = incinerator.GetComponent<Container>();
+            hatch.m_name = "$piece_incinerator";
+            hatch.m_width = 5;
+            hatch.m_height = 3;
+            incinerator.GetComponent<Incinerator>().m_defaultResult = coal.GetComponent<ItemDrop>();
             Environments(Add<EnvMan>("_EnvMan"));
             Add<Game>("_GameMain");
             Add<ZoneSystem>("_ZoneSystem");
@@ -97,6 +113,8 @@ namespace TempestRite.Host
             player.AddComponent<Rigidbody>();
             Player = player.AddComponent<Player>();
             Player.m_localPlayer = Player;
+            // The game gives its player the id and name of the player's profile.
+            Player.SetPlayerID(PlayerID, PlayerName);
             _world.Add(player);
         }
 

@@ -123,7 +123,8 @@ public class Character : MonoBehaviour
     public virtual float GetMaxHealthBase() => m_health;
     public float GetMaxHealth() => m_maxHealth;
     public void SetMaxHealth(float health) => m_maxHealth = health;
-    public float GetHealth() => m_currentHealth;
+    // The health lives in the character's ZDO, as the game keeps it.
+    public float GetHealth() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_maxHealth) : m_currentHealth;
 
     public void SetHealth(float health)
     {
@@ -131,7 +132,7 @@ public class Character : MonoBehaviour
         if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_health, m_currentHealth);
     }
 
-    public void Heal(float hp, bool showText = true) => SetHealth(m_currentHealth + hp);
+    public void Heal(float hp, bool showText = true) => SetHealth(GetHealth() + hp);
 
     public virtual bool IsDead() => m_dead;
     public SEMan GetSEMan() => m_seman;

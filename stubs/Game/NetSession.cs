@@ -115,6 +115,7 @@ public class ZNet : MonoBehaviour
         peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
         peer.m_rpc.Register<int>("Error", RPC_Error);
         peer.m_rpc.Register("Disconnect", RPC_Disconnect);
+        peer.m_rpc.Register<ZDOID>("CharacterID", RPC_CharacterID);
         if (!m_isServer) SendPeerInfo(peer.m_rpc);
     }
 
@@ -138,6 +139,13 @@ public class ZNet : MonoBehaviour
         m_routedRpc.AddPeer(peer);
         if (m_isServer) SendPeerInfo(rpc);
         else m_connectionStatus = ConnectionStatus.Connected;
+    }
+
+    // A client tells the server its character when its player spawns; the server's peer records it.
+    private void RPC_CharacterID(ZRpc rpc, ZDOID characterID)
+    {
+        ZNetPeer peer = GetPeer(rpc);
+        if (peer != null) peer.m_characterID = characterID;
     }
 
     private void RPC_Error(ZRpc rpc, int error)

@@ -764,6 +764,7 @@ public class SpawnSystemList : MonoBehaviour
 
 public class SpawnSystem : MonoBehaviour
 {
+    [Serializable]
     public class SpawnData
     {
         public string m_name = "";
@@ -908,6 +909,7 @@ public class SpawnSystem : MonoBehaviour
 
 public class SpawnArea : MonoBehaviour
 {
+    [Serializable]
     public class SpawnData
     {
         public GameObject m_prefab;

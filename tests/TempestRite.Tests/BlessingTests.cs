@@ -760,6 +760,7 @@ namespace TempestRite.Tests
                     Assert.True(wolves[i].GetComponent<Tameable>().Interact(player, false, false));
                 }
                 wolves[0].SetLevel(2);
+                wolves[1].Damage(DomainWorld.Blow(4f));
                 game.Host.Run(40);
                 Assert.All(wolves, wolf => Assert.True(wolf.transform.Find("TempestRite_MorgenPouchAura")));
                 Assert.Contains("your pouch would take it", wolves[1].GetComponent<Tameable>().GetHoverText());
@@ -780,6 +781,8 @@ namespace TempestRite.Tests
                 Assert.All(wolves, wolf => Assert.True(wolf.IsTamed()));
                 Assert.All(wolves, wolf => Assert.InRange(Vector3.Distance(wolf.transform.position, player.transform.position), 2f, 3f));
                 Assert.Equal(new[] { 1, 2 }, wolves.Select(wolf => wolf.GetLevel()).OrderBy(level => level));
+                // The hurt one keeps its wound, the other its full health.
+                Assert.Equal(new[] { 6f, 20f }, wolves.OrderBy(wolf => wolf.GetLevel()).Select(wolf => wolf.GetHealth()));
 
                 // Taken again after the wait, they are set down when the blessing ends.
                 BlessingWorld.Pass(61f);

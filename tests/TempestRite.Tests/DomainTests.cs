@@ -423,6 +423,11 @@ namespace TempestRite.Tests
                 Assert.Equal(0f, inside.m_spawnTimer);
                 Assert.Equal(10f, outside.m_spawnTimer);
                 Assert.EndsWith("<color=#c9c9c9>Spawns every 10 s, up to 6 around it</color>", inside.GetComponent<HoverText>().GetHoverText());
+
+                // Inside, the nest spawns past its usual three around it; outside it stops at three.
+                Assert.All(Enumerable.Range(0, 3), _ => Assert.True(inside.SpawnOne()));
+                Assert.Equal(4, Character.GetAllCharacters().Count(boar => !boar.IsPlayer() && Vector3.Distance(boar.transform.position, inside.transform.position) <= inside.m_nearRadius));
+                Assert.Equal(new[] { true, true, true, false }, Enumerable.Range(0, 4).Select(_ => outside.SpawnOne()));
             }
             finally
             {

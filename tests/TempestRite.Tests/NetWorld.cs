@@ -114,6 +114,18 @@ namespace TempestRite.Tests
             _rpc.Invoke("PeerInfo", package);
         }
 
+        /// <summary>
+        /// The remote player spawns at a place: its character's ZDO reaches this game, owned by the
+        /// remote one, which then tells this game its character's id.
+        /// </summary>
+        public ZDO SendCharacter(Vector3 at)
+        {
+            ZDO character = ZDOMan.instance.CreateNewZDO(at, "Player".GetStableHashCode());
+            character.SetOwner(Uid);
+            _rpc.Invoke("CharacterID", character.m_uid);
+            return character;
+        }
+
         /// <summary>Synced settings, section/key/value, sent through ServerSync's routed RPC to this game.</summary>
         public void SendConfig(params (string Section, string Key, string Value)[] entries)
         {

@@ -87,8 +87,14 @@ namespace TempestRite.Tests
         {
             var minutes = PluginConfig.For(WeatherKind.Crimson)!.Minutes;
             float catchUp = PluginConfig.CrimsonCatchUp.Value;
+            float perPlayer = PluginConfig.CrimsonRewardPerPlayer.Value;
+            using RemoteGame other = KinshipWorld.OtherPlayer();
+            ZDO character = null;
             try
             {
+                // Another player's character stands in the ring too.
+                character = other.SendCharacter(Site + new Vector3(-3f, 0f, 0f));
+                PluginConfig.CrimsonRewardPerPlayer.Value = 1f;
                 // The world has slain two bosses; one raid is of the Meadows and older than both, one asks for the second.
                 ReckoningWorld.Bosses(game, 2);
                 ReckoningWorld.Raid(game, "army_eikthyr", "Neck", Heightmap.Biome.Meadows);
@@ -118,16 +124,18 @@ namespace TempestRite.Tests
                 Assert.Equal("foresttrolls", RandEventSystem.instance.GetCurrentRandomEvent().m_name);
                 Assert.True(left.IsDead());
 
-                // At the end the kills are paid: one coin each, for one player.
+                // At the end the kills are paid: one coin each, twice over for the two players.
                 game.Host.Run(8 * 60);
                 Assert.False(WeatherState.IsActive(WeatherKind.Crimson));
                 Assert.Contains(Messages.CrimsonSurvived, Shown);
-                Assert.Equal(necks.Count, obliterator.m_container.GetInventory().CountItems("$item_" + PluginConfig.CrimsonRewardItem.Value.ToLowerInvariant()));
+                Assert.Equal(2 * necks.Count, obliterator.m_container.GetInventory().CountItems("$item_" + PluginConfig.CrimsonRewardItem.Value.ToLowerInvariant()));
             }
             finally
             {
                 minutes.Value = (float)minutes.DefaultValue;
                 PluginConfig.CrimsonCatchUp.Value = catchUp;
+                PluginConfig.CrimsonRewardPerPlayer.Value = perPlayer;
+                ZDOMan.instance.DestroyZDO(character);
                 ReckoningWorld.Leave(game);
             }
         }

@@ -58,6 +58,7 @@ namespace TempestRite.Tests
             {
                 var obliterator = RiteWorld.Perform(game, WeatherKind.Clear, Here);
                 Assert.True(WeatherState.IsActive(WeatherKind.Clear));
+                Assert.Equal(TempestRite.Host.GameHost.PlayerName, WeatherState.CalledBy(WeatherKind.Clear));
                 Assert.Equal(string.Format(Messages.RiteByYou, WeatherKinds.Colored(WeatherKind.Clear), WeatherKinds.Performed(WeatherKind.Clear)),
                     MessageHud.instance.m_messages[^2].m_text);
                 // The keys are gone, and a rite leaves no coal.

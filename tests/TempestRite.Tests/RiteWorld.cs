@@ -40,20 +40,11 @@ namespace TempestRite.Tests
                     Item(game, name);
         }
 
-        /// <summary>The game's incinerator prefab, as ZNetScene holds it.</summary>
+        /// <summary>The game's incinerator prefab, as the host's ZNetScene holds it.</summary>
         internal static GameObject Prefab(Game game)
         {
             Items(game);
-            GameObject prefab = ZNetScene.instance.GetPrefab("incinerator");
-            if (prefab) return prefab;
-            prefab = game.Host.Prefab("incinerator", typeof(ZNetView), typeof(Piece), typeof(WearNTear), typeof(Incinerator), typeof(Container));
-            prefab.GetComponent<Piece>().m_name = "$piece_incinerator";
-            Container hatch = prefab.GetComponent<Container>();
-            hatch.m_name = "$piece_incinerator";
-            hatch.m_width = 5;
-            hatch.m_height = 3;
-            prefab.GetComponent<Incinerator>().m_defaultResult = Item(game, "Coal").GetComponent<ItemDrop>();
-            return prefab;
+            return ZNetScene.instance.GetPrefab("incinerator");
         }
 
         /// <summary>An obliterator standing at a place, built from the game's incinerator prefab.</summary>
