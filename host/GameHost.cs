@@ -75,17 +75,17 @@ namespace TempestRite.Host
             Add<ObjectDB>("_ObjectDB").m_StatusEffects.AddRange(new StatusEffect[] { rested, wet, cold });
             // The incinerator, the piece the plug-in's rites are performed at: its hatch holds what is
             // burnt, and what it can't turn into anything else burns to coal.
-            var coal = Prefab("Coal", typeof(ZNetView), typeof(ItemDrop));
-            coal.GetComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_coal";
-            coal.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = 50;
-            ObjectDB.instance.m_items.Add(coal);
+            var coal = Prefab("Coal", typeof(ZNetView), typeof(ItemDrop)).GetComponent<ItemDrop>();
+            coal.m_itemData.m_shared.m_name = "$item_coal";
+            coal.m_itemData.m_shared.m_maxStackSize = 50;
+            ObjectDB.instance.m_items.Add(coal.gameObject);
             var incinerator = Prefab("incinerator", typeof(ZNetView), typeof(Piece), typeof(WearNTear), typeof(Incinerator), typeof(Container));
             incinerator.GetComponent<Piece>().m_name = "$piece_incinerator";
             Container hatch = incinerator.GetComponent<Container>();
             hatch.m_name = "$piece_incinerator";
             hatch.m_width = 5;
             hatch.m_height = 3;
-            incinerator.GetComponent<Incinerator>().m_defaultResult = coal.GetComponent<ItemDrop>();
+            incinerator.GetComponent<Incinerator>().m_defaultResult = coal;
             Environments(Add<EnvMan>("_EnvMan"));
             Add<Game>("_GameMain");
             Add<ZoneSystem>("_ZoneSystem");
