@@ -85,7 +85,10 @@ namespace TempestRite.Host
             hatch.m_name = "$piece_incinerator";
             hatch.m_width = 5;
             hatch.m_height = 3;
-            incinerator.GetComponent<Incinerator>().m_defaultResult = coal;
+            var burner = incinerator.GetComponent<Incinerator>();
+            burner.m_defaultResult = coal;
+            // Its lightning: the strike its thunder brings down.
+            burner.m_lightingAOEs = Prefab("lightningAOE", typeof(ZNetView), typeof(Aoe), typeof(TimedDestruction), typeof(Light));
             Environments(Add<EnvMan>("_EnvMan"));
             Add<Game>("_GameMain");
             Add<ZoneSystem>("_ZoneSystem");

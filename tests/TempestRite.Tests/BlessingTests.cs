@@ -25,7 +25,6 @@ namespace TempestRite.Tests
                 minutes.Value = 0.5f;
                 int mark = BlessingWorld.Mark();
                 // Out of range: the thunder strikes 30 m away.
-                BlessingWorld.Lightning(game);
                 RiteWorld.Perform(game, WeatherKind.GlacialSatiety, player.transform.position + new Vector3(30f, 0f, 0f));
                 Assert.False(Blessings.IsActive(WeatherKind.GlacialSatiety));
                 Assert.Equal(0, zdo.GetInt(BlessedKey));

@@ -15,21 +15,7 @@ namespace TempestRite.Tests
         /// <summary>Performs the rite at an obliterator two metres from the local player, who is blessed.</summary>
         internal static void Bless(Game game, WeatherKind kind)
         {
-            Lightning(game);
             RiteWorld.Perform(game, kind, Player.m_localPlayer.transform.position + new Vector3(2f, 0f, 0f));
-        }
-
-        /// <summary>
-        /// The game's incinerator carries its lightning (the strike its thunder brings down); the
-        /// prefab RiteWorld builds is given one, as the game's has.
-        /// </summary>
-        internal static void Lightning(Game game)
-        {
-            RiteWorld.Obliterator(game, new Vector3(0f, -500f, 0f));
-            Incinerator incinerator = ZNetScene.instance.GetPrefab("incinerator").GetComponent<Incinerator>();
-            if (incinerator.m_lightingAOEs) return;
-            GameObject strike = game.Host.Prefab("lightningAOE", typeof(ZNetView), typeof(Aoe), typeof(TimedDestruction), typeof(Light));
-            incinerator.m_lightingAOEs = strike;
         }
 
         /// <summary>Lets so many seconds of play pass, a second a frame.</summary>
