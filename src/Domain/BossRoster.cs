@@ -85,7 +85,7 @@ internal static class BossRoster
             {
                 if (answer.Contains(birth))
                     some_ = true;
-                else if (!global)
+                else
                     silence = false;
             }
 

@@ -288,10 +288,13 @@ namespace TempestRite.Tests
                 ReckoningWorld.Arrive(game);
 
                 // The chest's encounter rises: three elites asleep under their domes, with guards, and a shielded boss.
+                // The world has slain the bosses, but the player answers that they have slain none, so the boss is not raised to them.
+                ReckoningWorld.Bosses(game, 3);
                 Incinerator obliterator = RiteWorld.Perform(game, WeatherKind.HoardBane, Site);
                 game.Host.Run(60);
                 var elites = ReckoningWorld.Risen().Where(one => HoardBaneArena.RoleOf(one) == HoardBaneArena.EliteRole).ToList();
                 Character boss = Assert.Single(ReckoningWorld.Risen(), one => HoardBaneArena.RoleOf(one) == HoardBaneArena.BossRole);
+                Assert.Equal(1.5f, boss.m_nview.GetZDO().GetFloat(IncursionArena.BossHealth));
                 Assert.Equal(3, elites.Count);
                 Assert.Contains(ReckoningWorld.Risen(), one => HoardBaneArena.RoleOf(one) == HoardBaneArena.GuardRole);
                 var domes = Camera.main.GetComponent<ShieldDomeImageEffect>().m_shields.Values;
