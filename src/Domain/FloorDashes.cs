@@ -223,13 +223,18 @@ internal sealed class FloorDashes : MonoBehaviour
     private void Pieces(Vector3 center, float from, float to, float full, bool scaled)
     {
         int corners = _spots.Length;
-        // start and end can be negative or past the last corner.
+        // whole laps are removed so the span starts on the first lap and corner positions do not drift.
+        float circumference = 2f * Mathf.PI * Radius;
+        float lap = Mathf.Floor(from / circumference) * circumference;
+        from -= lap;
+        to -= lap;
+        // end can run past the last corner.
         int start = Mathf.FloorToInt(from / Spacing);
         int end = Mathf.CeilToInt(to / Spacing);
         Runs.Clear();
         for (int bucket = start; bucket <= end; bucket++)
         {
-            // Maps any bucket onto 0..corners-1, for example -1 to corners-1. Runs keep the
+            // Maps any bucket onto 0..corners-1, for example corners to 0. Runs keep the
             // unwrapped numbers, so they stay continuous across the seam.
             int corner = ((bucket % corners) + corners) % corners;
             Surface[] slot = _spots[corner];
