@@ -93,6 +93,7 @@ namespace LanleRel.TempestRite.Domain
             }
             if (ZNet.instance && ZNet.instance.IsServer())
             {
+                package.SetPos(0);
                 RPC_Pull(ZRoutedRpc.instance.m_id, package);
                 return;
             }
@@ -113,6 +114,7 @@ namespace LanleRel.TempestRite.Domain
             package.Write(0);
             if (ZNet.instance && ZNet.instance.IsServer())
             {
+                package.SetPos(0);
                 RPC_Pull(ZRoutedRpc.instance.m_id, package);
                 return;
             }
