@@ -27,7 +27,7 @@ internal sealed class LightBeam
     {
         GameObject root = new(name);
         root.transform.position = at;
-        GameObject stripe = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        GameObject stripe = GameObject.CreatePrimitive(PrimitiveType.Quad);
         // The stripe is only for looks, so it must not block or be hit.
         Object.Destroy(stripe.GetComponent<Collider>());
         stripe.transform.SetParent(root.transform, false);
@@ -39,7 +39,7 @@ internal sealed class LightBeam
         renderer.receiveShadows = false;
         Shader shader = Shader.Find("Sprites/Default");
         // Each beam owns its material, so brightness is set per beam. If the shader is missing, it
-        // copies the cube's default material.
+        // copies the quad's default material.
         Material material = shader
             ? new Material(shader)
             : new Material(renderer.sharedMaterial);
@@ -71,7 +71,7 @@ internal sealed class LightBeam
         // This avoids LookRotation of a zero vector when the camera is within 1 cm straight above
         // or below.
         if (away.sqrMagnitude > 0.0001f)
-            _root.transform.rotation = Quaternion.LookRotation(away);
+            _root.transform.rotation = Quaternion.LookRotation(-away);
     }
 
     internal void Destroy()
