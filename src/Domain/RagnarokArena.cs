@@ -68,7 +68,7 @@ namespace LanleRel.TempestRite.Domain
                 var killed = asked.ReadString();
                 // The conditions are OR'ed, so any one of a world key, a private key or at least
                 // one kill counts as facing that boss.
-                if (player.HaveUniqueKey(kind) || AdvancementProgression.HasPrivateKey(player, kind)
+                if (player && (player.HaveUniqueKey(kind) || AdvancementProgression.HasPrivateKey(player, kind))
                     || kills != null && kills.TryGetValue(killed, out var n) && n > 0) faced.Add(kind);
             }
 
