@@ -373,7 +373,7 @@ internal static class TetherGlow
 
         if (rope.Sparks) return;
         var sparks = new GameObject("TempestRite_TetherRopeSparks");
-        // Parented to the line, so the sparks are carried along with it.
+        // Parented to the line, so the emitter is carried along with it.
         sparks.transform.SetParent(line.transform, false);
         // A rate of zero means the particle system emits nothing by itself; Shine emits every
         // spark by hand.
@@ -384,6 +384,8 @@ internal static class TetherGlow
         shape.enabled = false;
         var main = rope.Sparks.main;
         main.maxParticles = 60;
+        // Shine places each spark by world position, so the rope's sparks simulate in world space.
+        main.simulationSpace = ParticleSystemSimulationSpace.World;
     }
 
     private static void Dim(Rope rope)
