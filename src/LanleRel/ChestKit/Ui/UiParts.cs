@@ -143,6 +143,11 @@ internal static class UiParts
 
         button.name = name;
         Unhide(button);
+        // A label picked from a hidden child is gone once Unhide removes that child.
+        if (label && IsBeingRemoved(label!.transform, button.transform))
+        {
+            label = null;
+        }
         button.SetActive(true);
 
         RectTransform rect = button.transform.As<RectTransform>();
