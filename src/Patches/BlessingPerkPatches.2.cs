@@ -29,9 +29,8 @@ namespace LanleRel.TempestRite.Patches
                     float multiplier = type == HitData.HitType.LavaDamage
                         ? BlessingPerks.LavaDamage
                         : BlessingPerks.ScaldDamage;
-                    // The raw damage field and the hit's damage types are both scaled by the same
-                    // multiplier, so with a multiplier of 0.5 a 20-point lava hit lands as 10.
-                    hit.m_damage.m_damage *= multiplier;
+                    // ApplyModifier scales the raw damage field and the hit's damage types once,
+                    // so with a multiplier of 0.5 a 20-point lava hit lands as 10.
                     hit.ApplyModifier(multiplier);
                 }
                 catch (System.Exception e)

@@ -27,7 +27,6 @@ namespace LanleRel.TempestRite.Patches
                     if (!BlessingPerks.Scalded(__instance)) return;
                     float f = hit.m_hitType == HitData.HitType.Lava
                         ? BlessingPerks.LavaDamage : BlessingPerks.ScaldDamage;
-                    hit.m_damage.m_damage *= f;
                     hit.ApplyModifier(f);
                 }
                 catch (Exception e) { PatchGuard.Fail(Feature, e); }

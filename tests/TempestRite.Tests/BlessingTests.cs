@@ -509,6 +509,12 @@ namespace TempestRite.Tests
                 }
                 // One tick in the six seconds, at half: a tenth of 25 health at about 0.9 heat, halved.
                 Assert.InRange(player.GetMaxHealth() - player.GetHealth(), 0.9f, 1.3f);
+                // A lava hit of raw damage is halved once.
+                player.SetHealth(player.GetMaxHealth());
+                var lava = new HitData { m_hitType = HitData.HitType.LavaDamage };
+                lava.m_damage.m_damage = 10f;
+                player.Damage(lava);
+                Assert.Equal(5f, player.GetMaxHealth() - player.GetHealth(), 0.01f);
             }
             finally
             {
