@@ -209,22 +209,22 @@ internal static partial class WeatherIcons {
         new Vector2(47f, 32f), new Vector2(17f, 32f), new Vector2(11f, 28f)
     };
     /// <summary>
-    /// Linear remap with 0.88 scale around a fixed point: uy(6) = 9 and uy(16) = 17.8.
+    /// Linear remap with 0.88 scale around a fixed point: VatX(6) = 9 and VatX(16) = 17.8.
     /// </summary>
-    internal static float uy(float x) { return 9f + (x - 6f) * 0.88f; }
-    internal static float uz(float y) { return 11f + (y - 14f) * 0.88f; }
+    internal static float VatX(float x) { return 9f + (x - 6f) * 0.88f; }
+    internal static float VatY(float y) { return 11f + (y - 14f) * 0.88f; }
     /// <summary>
     /// The minimum of two signed distances is their union, a box joined with a round cap.
     /// </summary>
-    internal static float vb(float x, float y) {
+    internal static float FurnaceSpout(float x, float y) {
         return Mathf.Min(Box(x, y, 38f, 50f, 52f, 62f), Circle(x, y, BoundsY, 50f, 7f));
     }
     /// <summary>
     /// Diagonal blend coordinate: (u=1, v=0) gives 1, (u=0, v=1) gives 0, and either equal pair
     /// gives 0.5.
     /// </summary>
-    internal static float vd(float u, float v) { return (u + 1f - v) / 2f; }
-    internal static float ve(float x, float y) {
+    internal static float Diagonal(float u, float v) { return (u + 1f - v) / 2f; }
+    internal static float WavyRim(float x, float y) {
         float a = Mathf.Atan2(y - 52f, x - BoundsX);
         // Ellipse distance with a seven-lobe sine wobble of ±0.7 by angle around the center,
         // giving a wavy rim.

@@ -12,7 +12,7 @@ internal static partial class WeatherIcons
         // The game's fermenter, or a barrel when the fermenter art is missing.
         var vat = GameArt.Get("fermenter") ?? GameArt.Get("Barrel");
         if (vat != null)
-            canvas.Draw(vat, uy(6f), uz(14f), 40.48f, 40.48f, null, 0f, null);
+            canvas.Draw(vat, VatX(6f), VatY(14f), 40.48f, 40.48f, null, 0f, null);
         // Two crossed logs, glowing where the fire takes their ends.
         Shape(canvas, (x, y) => Mathf.Min(Capsule(x, y, 15f, 60f, 47f, 56.5f, 2f), Capsule(x, y, 17f, 56.5f, 49f, 60f, 2f)),
             (x, y, depth) =>
@@ -29,12 +29,12 @@ internal static partial class WeatherIcons
         Flame(canvas, 31.5f, 59f, 8f, 13f, 0f);
         // A drip of foam running down the side.
         canvas.Paint((x, y) => FoamColor(
-            Capsule(x, y, uy(41f), uz(18f), uy(41.5f), uz(27f), (1.6f - Mathf.Clamp01((y - uz(18f)) / 7.92f) * 0.6f) * 0.88f),
-            x, y, uy(41f), uz(18f), 2.6399999f));
+            Capsule(x, y, VatX(41f), VatY(18f), VatX(41.5f), VatY(27f), (1.6f - Mathf.Clamp01((y - VatY(18f)) / 7.92f) * 0.6f) * 0.88f),
+            x, y, VatX(41f), VatY(18f), 2.6399999f));
         // Foam heaped over the rim.
         foreach ((var bx, var by, var r) in new[] { (18f, 19f, 3.4f), (40f, 18f, 3.6f), (23.5f, 16f, 4.4f), (35f, 15.5f, 4.5f),
                      (29.5f, 13.5f, 5f), (26f, 19.5f, 3.4f), (32.5f, 19.5f, 3.3f) })
-            canvas.Paint((x, y) => FoamColor(Circle(x, y, uy(bx), uz(by), r * 0.88f), x, y, uy(bx), uz(by), r * 0.88f));
+            canvas.Paint((x, y) => FoamColor(Circle(x, y, VatX(bx), VatY(by), r * 0.88f), x, y, VatX(bx), VatY(by), r * 0.88f));
         foreach ((var bx, var by, var r) in new[] { (47f, 10f, 3.2f), (54f, 18f, 2.3f), (41f, 5.5f, 1.8f), (56f, 9f, 1.6f) })
             Bubble(canvas, bx, by, r);
     }
@@ -359,7 +359,7 @@ internal static partial class WeatherIcons
             var roller = Mathf.Abs(Mathf.Repeat(y, 6f) - 3f) < 0.45f ? 0.75f : 1f;
             // Within 8 units of the spout the bronze is blended up to 65% toward fire orange.
             // Inside the spout the blend stays at the full 65%.
-            var leak = Mathf.Clamp01(1f - Mathf.Max(0f, vb(x, y)) / 8f) * 0.65f;
+            var leak = Mathf.Clamp01(1f - Mathf.Max(0f, FurnaceSpout(x, y)) / 8f) * 0.65f;
             return Color.Lerp(new Color(t * 0.95f * roller, t * 0.92f * roller, t * 0.88f * roller, 1f),
                 new Color(1f, 0.5f, 0.18f, 1f), leak);
         }, 0.6f);
@@ -369,7 +369,7 @@ internal static partial class WeatherIcons
         {
             // Adding 1.2 shrinks the cavity 1.2 units inside the spout outline, leaving a bronze
             // lip.
-            var d = vb(x, y) + 1.2f;
+            var d = FurnaceSpout(x, y) + 1.2f;
             if (d > 1f) return Color.clear;
             var c = Color.Lerp(new Color(1f, 0.4f, 0.08f), new Color(1f, 0.95f, 0.7f),
                 Mathf.Clamp01(1f - Circle(x, y, 45f, 56f, 0f) / 9f));

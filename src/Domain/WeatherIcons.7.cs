@@ -370,9 +370,9 @@ namespace LanleRel.TempestRite.Domain
                 // span keeps this copy where vd is below 0.52, with a ramp 1/60 wide. The second
                 // copy keeps only vd above 0.57, so the band in between is left empty as the
                 // break.
-                canvas.Draw(blade, x: 0f, y: 6f, w: 50f, h: 50f, mask: (u, v) => Mathf.Clamp01((0.52f - vd(u, v)) * 60f));
+                canvas.Draw(blade, x: 0f, y: 6f, w: 50f, h: 50f, mask: (u, v) => Mathf.Clamp01((0.52f - Diagonal(u, v)) * 60f));
                 // This half is shifted and turned 16° so the two pieces separate at the cut.
-                canvas.Draw(blade, x: 7f, y: -3f, w: 50f, h: 50f, angle: 16f, mask: (u, v) => Mathf.Clamp01((vd(u, v) - 0.57f) * 60f));
+                canvas.Draw(blade, x: 7f, y: -3f, w: 50f, h: 50f, angle: 16f, mask: (u, v) => Mathf.Clamp01((Diagonal(u, v) - 0.57f) * 60f));
             }
 
             // The shards broken off the blade, each with a hot glow
