@@ -330,13 +330,14 @@ internal static partial class WeatherIcons
         v.Paint((x, y) =>
         {
             float stream = Glass(x, y) + 1.2f;
-            // Lower sand fills the glass from y = 22 down to the waist and upper sand fills above a
-            // parabola whose lowest point is at y = 41. Both are inset 1.2 pixels from the pane.
-            float lower = Mathf.Max(Mathf.Max(stream, 22f - y), y - BoundsX);
-            float upper = Mathf.Max(stream, 41f + 0.09f * (x - BoundsX) * (x - BoundsX) - y);
+            // Rows run top-down. The upper chamber's sand fills the glass from y = 22 down to the
+            // waist, and the mound fills the lower chamber below a parabola that peaks at y = 41.
+            // Both are inset 1.2 pixels from the pane.
+            float heap = Mathf.Max(Mathf.Max(stream, 22f - y), y - BoundsX);
+            float mound = Mathf.Max(stream, 41f + 0.09f * (x - BoundsX) * (x - BoundsX) - y);
             // A thin capsule joining the two heaps of sand, drawn as the falling stream.
             float drop = Capsule(x, y, BoundsX, 30f, BoundsX, 44f, 0.6f);
-            float inside = Mathf.Min(Mathf.Min(lower, upper), drop);
+            float inside = Mathf.Min(Mathf.Min(heap, mound), drop);
             float fire = Mathf.Pow(Mathf.Clamp01(1f - Mathf.Max(inside, 0f) / 4f), 2f) * 0.55f;
             float core = Mathf.Clamp01(-inside / 4f);
 
