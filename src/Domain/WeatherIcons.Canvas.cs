@@ -298,14 +298,14 @@ internal static partial class WeatherIcons {
             for (int y = 0; y < Size; y++) {
                 for (int x = 0; x < Size; x++) {
                     float px = x + 0.5f, py = y + 0.5f;
-                    float dist = Mathf.Min(Mathf.Min(px, (64f - px)), (64f - py));
+                    float dist = Mathf.Min(Mathf.Min(px, (Size - px)), (Size - py));
                     if (top) dist = Mathf.Min(dist, py);
                     // Inside a corner square of side corner, cx and cy snap to the rounding
                     // circle's center. When top is false only the lower bound of y is clamped, so
                     // only the two bottom corners get rounded.
-                    float cx = Mathf.Clamp(px, corner, 64f - corner);
-                    float cy = top ? Mathf.Clamp(py, corner, 64f - corner)
-                                   : Mathf.Min(py, 64f - corner);
+                    float cx = Mathf.Clamp(px, corner, Size - corner);
+                    float cy = top ? Mathf.Clamp(py, corner, Size - corner)
+                                   : Mathf.Min(py, Size - corner);
                     // Distance to the rounding arc, which turns negative outside it; Clamp01 then
                     // zeroes those pixels, cutting the corner off.
                     if (corner > 0f && cx != px && cy != py)
@@ -331,8 +331,7 @@ internal static partial class WeatherIcons {
         }
         /// <summary>
         /// Separable box blur run twice, horizontal then vertical each pass, which gives a smoother
-        /// tent-like falloff than a single box. Reads past the border repeat the edge value. The
-        /// 0..63 clamps assume a 64-pixel Size. With radius 0 the result is a copy of the input.
+        /// tent-like falloff than a single box. Reads past the border repeat the edge value. With radius 0 the result is a copy of the input.
         /// </summary>
         public static float[] Blur(float[] values, int radius) {
             float[] current = values;
@@ -343,7 +342,7 @@ internal static partial class WeatherIcons {
                     for (int x = 0; x < Size; x++) {
                         float sum = 0f;
                         for (int d = -radius; d <= radius; d++)
-                            sum += current[y * Size + Mathf.Clamp(x + d, 0, 63)];
+                            sum += current[y * Size + Mathf.Clamp(x + d, 0, Size - 1)];
                         // Dividing by the full window width is correct because clamped edge reads
                         // still supply 2*radius+1 samples.
                         temp[y * Size + x] = sum / (2 * radius + 1);
@@ -352,7 +351,7 @@ internal static partial class WeatherIcons {
                     for (int x = 0; x < Size; x++) {
                         float sum = 0f;
                         for (int d = -radius; d <= radius; d++)
-                            sum += temp[Mathf.Clamp(y + d, 0, 63) * Size + x];
+                            sum += temp[Mathf.Clamp(y + d, 0, Size - 1) * Size + x];
                         next[y * Size + x] = sum / (2 * radius + 1);
                     }
                 current = next;
@@ -366,7 +365,7 @@ internal static partial class WeatherIcons {
         public Sprite ToSprite(string name) {
             var flipped = new Color[_pixels.Length];
             for (int y = 0; y < Size; y++)
-                Array.Copy(_pixels, y * Size, flipped, (63 - y) * Size, Size);
+                Array.Copy(_pixels, y * Size, flipped, (Size - 1 - y) * Size, Size);
             var tex = new Texture2D(Size, Size, TextureFormat.RGBA32, false) {
                 name = name,
                 filterMode = FilterMode.Bilinear,
@@ -377,16 +376,13 @@ internal static partial class WeatherIcons {
             // No mipmaps, and the CPU copy is released, so the texture cannot be read back or
             // repainted afterwards.
             tex.Apply(false, true);
-            var sprite = Sprite.Create(tex, new Rect(0f, 0f, 64f, 64f),
+            var sprite = Sprite.Create(tex, new Rect(0f, 0f, Size, Size),
                                        new Vector2(0.5f, 0.5f), 100f);
             sprite.name = name;
             sprite.hideFlags = HideFlags.HideAndDontSave;
             return sprite;
         }
-        /// <summary>
-        /// 4096 = 64 × 64, which must stay equal to Size × Size.
-        /// </summary>
-        readonly Color[] _pixels = new Color[4096];
+        readonly Color[] _pixels = new Color[Size * Size];
     }
     sealed class Pixels {
         public Pixels(int width, int height, Color[] colors) {
