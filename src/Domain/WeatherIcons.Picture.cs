@@ -47,7 +47,7 @@ namespace LanleRel.TempestRite.Domain
                     // The "Cold" sprite fills the whole 64 by 64 canvas as a backdrop, and the
                     // moon is painted over it. If the sprite is missing, the moon is drawn on a
                     // transparent background.
-                    if (cold != null) canvas.Draw(cold, 0f, 0f, 64f, 64f);
+                    if (cold != null) canvas.Draw(cold, 0f, 0f, Size, Size);
                     Moon(canvas);
                     break;
                 case WeatherKind.GaleBreath:
@@ -58,7 +58,7 @@ namespace LanleRel.TempestRite.Domain
                     break;
                 case WeatherKind.Aurora:
                     Pixels snow = GameArt.Get("Cold");
-                    if (snow != null) canvas.Draw(snow, 0f, 0f, 64f, 64f);
+                    if (snow != null) canvas.Draw(snow, 0f, 0f, Size, Size);
                     AuroraBands(canvas);
                     break;
                 case WeatherKind.Crimson:
@@ -246,7 +246,7 @@ namespace LanleRel.TempestRite.Domain
             // Layer order here is backdrop, teal glow, serpent, eye, then sea. The sea is painted
             // after the serpent so its lower body looks submerged below the waterline.
             Pixels base_ = GameArt.Get("Cold");
-            if (base_ != null) canvas.Draw(base_, 0f, 0f, 64f, 64f);
+            if (base_ != null) canvas.Draw(base_, 0f, 0f, Size, Size);
             Glow(canvas, 34f, 24f, 28f, new Color(0.3f, 0.75f, 0.8f), 0.3f);
             Shape(canvas, SerpentShape, (x, y, depth) =>
             {
