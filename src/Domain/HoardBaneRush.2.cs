@@ -379,10 +379,6 @@ internal static class HoardBaneRush
 
     private static void Rise(bool all, List<int> bosses)
     {
-        List<long> peers = PlayersInside();
-        if (peers.Count == 0) return;
-        long peer = peers[_spawnTries % peers.Count];
-
         if (all) bosses = [.. Enumerable.Range(0, Fight.Bosses.Length)];
 
         _phase = Phase.Rising;
@@ -391,6 +387,11 @@ internal static class HoardBaneRush
         _risingAll = all;
         RisingBosses.Clear();
         RisingBosses.AddRange(bosses);
+
+        // With nobody inside for now, the next try comes at the deadline.
+        List<long> peers = PlayersInside();
+        if (peers.Count == 0) return;
+        long peer = peers[_spawnTries % peers.Count];
 
         ZPackage package = new();
         package.Write(_ticket);

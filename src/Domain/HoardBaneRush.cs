@@ -381,11 +381,6 @@ namespace LanleRel.TempestRite.Domain
 
         private static void Rise(Boolean all, List<Int32> bosses, Vector3 at = new Vector3())
         {
-            List<Int64> players = PlayersInside();
-            if (players.Count == 0) return;
-
-            Int64 owner = players[_spawnTries % players.Count];
-
             if (all)
             {
                 bosses = new List<Int32>();
@@ -402,6 +397,12 @@ namespace LanleRel.TempestRite.Domain
             RisingBosses.Clear();
             RisingBosses.AddRange(bosses);
             _risingAt = at;
+
+            // With nobody inside for now, the next try comes at the deadline.
+            List<Int64> players = PlayersInside();
+            if (players.Count == 0) return;
+
+            Int64 owner = players[_spawnTries % players.Count];
 
             ZPackage package = new ZPackage();
             package.Write(_ticket);

@@ -415,14 +415,6 @@ namespace LanleRel.TempestRite.Domain
 
         private static void Rise(int count)
         {
-            List<long> inside = PlayersInside();
-            if (inside.Count == 0)
-            {
-                // Nobody left to watch: the grace check ends the run.
-                return;
-            }
-
-            long peer = inside[_spawnTries % inside.Count];
             int pick = Picked[_current];
             BossRoster.Boss boss = Roster[pick];
             int stars = RagnarokPower.Stars(pick, _strongest);
@@ -440,6 +432,16 @@ namespace LanleRel.TempestRite.Domain
             _ticket++;
             _rising = count;
             _lostSince = -1f;
+
+            List<long> inside = PlayersInside();
+            if (inside.Count == 0)
+            {
+                // Nobody inside for now: the next try comes at the deadline, and the grace check
+                // ends the run if nobody comes back.
+                return;
+            }
+
+            long peer = inside[_spawnTries % inside.Count];
 
             ZPackage package = new ZPackage();
             package.Write(Roster[pick].Prefab);

@@ -361,14 +361,6 @@ namespace LanleRel.TempestRite.Domain
 
         private static void Rise(int count)
         {
-            var inside = PlayersInside();
-            // With nobody inside, nothing is sent and the phase is left as it stands.
-            if (inside.Count == 0) return;
-
-            // Any player inside will do; the tries go round them.
-            var spawner = inside[_spawnTries % inside.Count];
-            // The tries go round the players in turn. With 3 players, tries 0 to 4 go to players
-            // 0, 1, 2, 0, 1.
             var pick = Picked[_current];
             var boss = Roster[pick];
 
@@ -389,6 +381,15 @@ namespace LanleRel.TempestRite.Domain
             // This is kept so that a retry from Step asks for the same number of copies.
             _rising = count;
             _lostSince = -1;
+
+            var inside = PlayersInside();
+            // With nobody inside, nothing is sent; the next try comes at the deadline.
+            if (inside.Count == 0) return;
+
+            // Any player inside will do; the tries go round them.
+            // The tries go round the players in turn. With 3 players, tries 0 to 4 go to players
+            // 0, 1, 2, 0, 1.
+            var spawner = inside[_spawnTries % inside.Count];
 
             var detail = new ZPackage();
             detail.Write(Roster[pick].Prefab);

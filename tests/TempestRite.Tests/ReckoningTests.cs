@@ -255,6 +255,15 @@ namespace TempestRite.Tests
                 obliterator.m_container.GetInventory().RemoveAll();
                 RiteWorld.Perform(game, WeatherKind.Ragnarok, Site);
                 Assert.Contains(Messages.RagnarokBegins, Shown);
+
+                // A boss gone without falling while the player is a moment outside rises again once they are back.
+                game.Host.Run(6 * 60);
+                ZNetScene.instance.Destroy(Assert.Single(ReckoningWorld.Risen()).gameObject);
+                game.Host.Run(4 * 60);
+                ReckoningWorld.Place(game, Site + new Vector3(PluginConfig.Radius(WeatherKind.Ragnarok) + 10f, 0f, 0f));
+                game.Host.Run(2 * 60);
+                ReckoningWorld.Arrive(game);
+                game.Host.Run(4 * 60);
                 for (int fallen = 0; fallen < PluginConfig.RagnarokBossCount.Value; fallen++)
                 {
                     game.Host.Run(6 * 60);
@@ -302,6 +311,14 @@ namespace TempestRite.Tests
                 Assert.All(elites, elite => Assert.Contains(domes, dome => Utils.DistanceXZ(dome.m_position, elite.transform.position) < 0.1f));
                 ReckoningWorld.Slay(game, boss);
                 Assert.False(boss.IsDead());
+
+                // Lost while the player is a moment outside, the boss rises again once they are back.
+                ReckoningWorld.Place(game, Site + new Vector3(PluginConfig.Radius(WeatherKind.HoardBane) + 10f, 0f, 0f));
+                ZRoutedRpc.instance.InvokeRoutedRPC("TempestRite_HoardBaneLost", boss.m_nview.GetZDO().m_uid);
+                ReckoningWorld.Arrive(game);
+                game.Host.Run(10 * 60);
+                boss = Assert.Single(ReckoningWorld.Risen(), one => HoardBaneArena.RoleOf(one) == HoardBaneArena.BossRole);
+                Assert.True(HoardBaneArena.IsShielded(boss));
 
                 // Entering a lair wakes its elite; each elite's fall is told, and the last breaks the boss's shield.
                 foreach (Character elite in elites)
